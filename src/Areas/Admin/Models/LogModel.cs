@@ -1,0 +1,48 @@
+using System;
+using Nop.Web.Framework.Models;
+using Nop.Web.Framework.Mvc.ModelBinding;
+
+namespace MelveVo.Plugin.Marketplace.ManoMano.Areas.Admin.Models
+{
+    public record LogModel : BaseNopEntityModel
+    {
+        #region Properties
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.Account")]
+        public string AccountName { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.Store")]
+        public string StoreName { get; set; }
+
+        public int LogTypeId { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.LogType")]
+        public string LogType { get; set; }
+
+        public int LogLevelId { get; set; }
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.LogLevel")]
+        public string LogLevel { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.OrderId")]
+        public int OrderId { get; set; }
+        public string CustomOrderNumber { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.ProductId")]
+        public int ProductId { get; set; }
+        public string ProductName { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.Sku")]
+        public string Sku { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.Message")]
+        public string Message { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.Details")]
+        public string Details { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.ManoMano.Log.CreatedOn")]
+        public DateTime CreatedOn { get; set; }
+
+        #endregion Properties
+    }
+}
