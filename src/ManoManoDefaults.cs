@@ -25,6 +25,11 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// </summary>
         public static string ConfigurationRouteName => "Plugin.Marketplace.ManoMano.Configure";
 
+        /// <summary>
+        /// Gets the path of the product details panel view
+        /// </summary>
+        public static string ProductInformationViewPath => "~/Plugins/Marketplace.ManoMano/Areas/Admin/Views/Components/ManoManoProductPanel.cshtml";
+
         #endregion
 
         #region Schedule tasks
@@ -238,11 +243,11 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// </summary>
         public static IReadOnlyList<ManoManoPlatformInfo> Platforms { get; } = new[]
         {
-            new ManoManoPlatformInfo("FR", "FR", "maison-et-travaux.manomano.fr", "M. Et Me France SAS", "3 chemin de l'Eure", "61210", "Verneuil d'Avre et d'Iton"),
-            new ManoManoPlatformInfo("BE", "BE", "maison-et-travaux.manomano.be", "M. Et Me France SAS", "71/3 rue de Stalle", "4420", "Saint Nicolas (Liège)"),
-            new ManoManoPlatformInfo("DE", "DE", "heimwerker.manomano.de", "M. Et Me France SAS", "Am Viehmarkt 4-6", "38100", "Brunswick (Braunschweig) - Niedersachsen"),
-            new ManoManoPlatformInfo("ES", "ES", "casaojardin.manomano.es", "M. Et Me France SAS", "Av S. María de Sando n°2 ETAPA 2", "28108", "Alcobendas (Madrid)"),
-            new ManoManoPlatformInfo("IT", "IT", "fai-da-te.manomano.it", "Manomano Italy SRL", "Via Pitagora 27", "35127", "Padova"),
+            new ManoManoPlatformInfo("FR", "FR", "France", "EUR", "fr_FR", "fr-FR", "maison-et-travaux.manomano.fr"),
+            new ManoManoPlatformInfo("BE", "BE", "Belgium", "EUR", "fr_BE", "fr-BE", "maison-et-travaux.manomano.be"),
+            new ManoManoPlatformInfo("DE", "DE", "Germany", "EUR", "de_DE", "de-DE", "heimwerker.manomano.de"),
+            new ManoManoPlatformInfo("ES", "ES", "Spain", "EUR", "es_ES", "es-ES", "casaojardin.manomano.es"),
+            new ManoManoPlatformInfo("IT", "IT", "Italy", "EUR", "it_IT", "it-IT", "fai-da-te.manomano.it"),
         };
 
         /// <summary>
@@ -322,6 +327,11 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// Gets the maximum number of products enqueued per product selection task run
         /// </summary>
         public static int AutoEnqueuePerRun => 1000;
+
+        /// <summary>
+        /// Gets the system keyword of the measure weight the offer weights are sent in
+        /// </summary>
+        public static string PrimaryMeasureWeightSystemKeyword => "kg";
         
         #endregion
 
@@ -381,6 +391,76 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// Gets the error code returned when an offer has no changes (it is not a real failure)
         /// </summary>
         public static string UnchangedOfferErrorCode => "unchanged_offer";
+
+        /// <summary>
+        /// Gets the skip reason of an offer whose product attribute combination no longer exists
+        /// </summary>
+        public static string CombinationNotFoundReason => "product attribute combination does not exist";
+
+        /// <summary>
+        /// Gets the start of the message logged when a live offer is no longer eligible
+        /// </summary>
+        public static string LiveCheckMessagePrefix => "Live offer ";
+
+        /// <summary>
+        /// Gets the middle of the message logged when a live offer is no longer eligible, before the reason
+        /// </summary>
+        public static string AutomaticVerificationSkippedPrefix => " is no longer updated automatically: ";
+
+        /// <summary>
+        /// Gets the reason of a skipped product marker that holds no reason of its own
+        /// </summary>
+        public static string UnmergedStateMessage => "product was not selected by the automatic product selection";
+
+        /// <summary>
+        /// Gets the start of the error of an offer whose price cannot be computed
+        /// </summary>
+        public static string PullPricePrefix => "Price: ";
+
+        /// <summary>
+        /// Gets the start of the error of a failed catalog EAN search
+        /// </summary>
+        public static string CatalogEanSearchErrorPrefix => "Catalog EAN search failed: ";
+
+        /// <summary>
+        /// Gets the error of an EAN that the platform catalog does not hold (0: EAN, 1: platform)
+        /// </summary>
+        public static string EanNotEnabledFormat => "EAN {0} is not in the ManoMano catalog of platform {1}";
+
+        /// <summary>
+        /// Gets the error of an EAN that cannot be published (0: EAN, 1: platform, 2: reason)
+        /// </summary>
+        public static string EanNotEnabledWithReasonFormat => "EAN {0} cannot be published on platform {1}: {2}";
+
+        /// <summary>
+        /// Gets the key of the inactive reasons in the stored offer reasons
+        /// </summary>
+        public static string ReasonsProductsKey => "inactiveReasons";
+
+        /// <summary>
+        /// Gets the error of an offer that ManoMano rejected without a description
+        /// </summary>
+        public static string RequestRejectedLog => "ManoMano rejected the offer";
+
+        /// <summary>
+        /// Gets the error of an offer that is not visible on ManoMano
+        /// </summary>
+        public static string OfferNotVisibleHeader => "Offer is not visible on ManoMano";
+
+        /// <summary>
+        /// Gets the end of the message logged when an offer goes online
+        /// </summary>
+        public static string OfferVisibleSuffix => " is online on ManoMano";
+
+        /// <summary>
+        /// Gets the middle of the message logged when an offer goes offline, before the reason
+        /// </summary>
+        public static string OfferHiddenPrefix => " is offline on ManoMano: ";
+
+        /// <summary>
+        /// Gets the end of the message logged when an offer waits for ManoMano processing
+        /// </summary>
+        public static string OfferSubmittedForReviewSuffix => " is submitted and waits for ManoMano processing";
 
         #endregion
 
@@ -527,6 +607,11 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// Gets the generic attribute marking a shipment as sent
         /// </summary>
         public static string ShipmentSentAttribute => "ManoMano.ShipmentSent";
+
+        /// <summary>
+        /// Gets the format of the date stored in the shipment sent attribute
+        /// </summary>
+        public static string DateFormat => "yyyy-MM-dd'T'HH:mm:ss'Z'";
 
         /// <summary>
         /// Gets the key for hiding the general block

@@ -31,7 +31,7 @@ public class ManoManoOffer : BaseEntity
     /// <summary>
     /// Gets or sets the product attribute combination identifier
     /// </summary>
-    public int? ProductAttributeCombinationId { get; set; }
+    public int CombinationId { get; set; }
 
     /// <summary>
     /// Gets or sets the normalized 13-digit GTIN or ASIN-marked barcode
@@ -41,17 +41,17 @@ public class ManoManoOffer : BaseEntity
     /// <summary>
     /// Gets or sets the normalized platform currency amount
     /// </summary>
-    public decimal Price { get; set; }
+    public decimal? LastPrice { get; set; }
 
     /// <summary>
     /// Gets or sets the normalized platform currency retail price
     /// </summary>
-    public decimal? RetailPrice { get; set; }
+    public decimal? LastRetailPrice { get; set; }
 
     /// <summary>
     /// Gets or sets the requested offer quantity
     /// </summary>
-    public int Stock { get; set; }
+    public int? LastStock { get; set; }
 
     /// <summary>
     /// Gets or sets the effective offer weight in the configured offer measure unit
@@ -82,4 +82,88 @@ public class ManoManoOffer : BaseEntity
     /// Gets or sets the last synchronization attempt date and time in UTC
     /// </summary>
     public DateTime? LastSyncDateUtc { get; set; }
+
+    /// <summary>
+    /// Gets or sets the offer status identifier
+    /// </summary>
+    public int StatusId { get; set; }
+
+    /// <summary>
+    /// Gets or sets the ManoMano product identifier found by the EAN search
+    /// </summary>
+    public long? Mmid { get; set; }
+
+    /// <summary>
+    /// Gets or sets the ManoMano catalog title found by the EAN search
+    /// </summary>
+    public string CatalogTitle { get; set; }
+
+    /// <summary>
+    /// Gets or sets the number of failed attempts
+    /// </summary>
+    public int Attempts { get; set; }
+
+    /// <summary>
+    /// Gets or sets the date and time in UTC of the next attempt
+    /// </summary>
+    public DateTime? NextAttemptOnUtc { get; set; }
+
+    /// <summary>
+    /// Gets or sets the last error
+    /// </summary>
+    public string LastError { get; set; }
+
+    /// <summary>
+    /// Gets or sets the last reasons reported by ManoMano (JSON)
+    /// </summary>
+    public string LastReasons { get; set; }
+
+    /// <summary>
+    /// Gets or sets a value indicating whether the offer is online on ManoMano
+    /// </summary>
+    public bool IsOnline { get; set; }
+
+    /// <summary>
+    /// Gets or sets the ManoMano offer status
+    /// </summary>
+    public string ManoManoStatus { get; set; }
+
+    /// <summary>
+    /// Gets or sets the ManoMano public product identifier
+    /// </summary>
+    public long? IdMe { get; set; }
+
+    /// <summary>
+    /// Gets or sets the ManoMano public product link
+    /// </summary>
+    public string IdMeLink { get; set; }
+
+    /// <summary>
+    /// Gets or sets the date and time in UTC of the last submission to ManoMano
+    /// </summary>
+    public DateTime? SubmittedOnUtc { get; set; }
+
+    /// <summary>
+    /// Gets or sets the date and time in UTC of the last status check
+    /// </summary>
+    public DateTime? LastStatusCheckUtc { get; set; }
+
+    /// <summary>
+    /// Gets or sets the date and time in UTC of the record creation
+    /// </summary>
+    public DateTime CreatedOnUtc { get; set; }
+
+    /// <summary>
+    /// Gets or sets the date and time in UTC of the last record update
+    /// </summary>
+    public DateTime UpdatedOnUtc { get; set; }
+
+    /// <summary>
+    /// Gets or sets the offer status
+    /// </summary>
+    public ManoManoOfferStatus Status
+    {
+        get => (ManoManoOfferStatus)StatusId;
+        set => StatusId = (int)value;
+    }
 }

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Marketplace.ManoMano.Api;
 using MelveVo.Plugin.Marketplace.ManoMano.Domain;
-using MelveVo.Plugin.Marketplace.ManoMano.Messages;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -62,7 +61,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
                 await _logService.LogAsync(account, ManoManoLogType.OrderCancel, ManoManoLogLevel.Debug,
                     $"Commande {order.CustomOrderNumber} annulee, commande ManoMano {record.OrderReference} deja expediee et non annulee chez ManoMano.",
-                    objectId: order.Id, accountReference: record.OrderReference);
+                    orderId: order.Id, reference: record.OrderReference);
 
                 return;
             }
@@ -74,7 +73,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
                 await _logService.LogAsync(account, ManoManoLogType.OrderCancel, ManoManoLogLevel.Debug,
                     $"Commande {order.CustomOrderNumber} annulee, commande ManoMano {record.OrderReference} non annulee (synchronisation ManoMano desactivee).",
-                    objectId: order.Id, accountReference: record.OrderReference);
+                    orderId: order.Id, reference: record.OrderReference);
 
                 return;
             }
@@ -106,7 +105,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
             var action = refuse ? "prise en charge refusee" : "remboursement demande";
             var bulkError = response.IsSuccess
-                ? response.Data?.Content?.FirstOrDefault(item => item.Reference == record.OrderReference)?.ErrorMessage
+                ? response.Data?.Content?.FirstOrDefault(item => item.OrderReference == record.OrderReference)?.ErrorMessage
                 : response.Error;
 
             if (!string.IsNullOrEmpty(bulkError))
@@ -119,7 +118,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
                 await _logService.LogAsync(account, ManoManoLogType.OrderCancel, ManoManoLogLevel.Error,
                     $"Annulation de la commande {record.OrderReference} {action} en erreur &#8211; {bulkError}",
-                    response.FormatDetails(), order.Id, accountReference: record.OrderReference);
+                    response.FormatDetails(), order.Id, reference: record.OrderReference);
 
                 return;
             }
@@ -133,7 +132,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
             await _logService.LogAsync(account, ManoManoLogType.OrderCancel, ManoManoLogLevel.Info,
                 $"Commande {order.CustomOrderNumber} annulee, commande ManoMano {record.OrderReference} &#8211; {action}.",
-                response.FormatDetails(), order.Id, accountReference: record.OrderReference);
+                response.FormatDetails(), order.Id, reference: record.OrderReference);
         }
 
         #endregion

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Marketplace.ManoMano.Api;
 using MelveVo.Plugin.Marketplace.ManoMano.Domain;
-using MelveVo.Plugin.Marketplace.ManoMano.Mappings;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
@@ -58,7 +57,7 @@ public partial class ManoManoManager
             var (mapped, combination) = await FindOrderItemProductAsync(account, line, await ConvertToPrimaryCurrencyAsync(unitInclTax));
             if (mapped is null)
             {
-                await SaveOrderRecordAsync(account, record, data, ManoManoOrderImportStatus.Skipped, 0, ManoManoShipmentStatus.WaitingForShipment,
+                record = await SaveOrderRecordAsync(account, record, data, ManoManoOrderImportStatus.Skipped, 0, ManoManoShipmentStatus.WaitingForShipment,
                     $"Product SKU '{line.SellerSku}', MPN '{line.Title ?? line.ProductTitle}' was not found.");
                 return record;
             }
@@ -68,7 +67,7 @@ public partial class ManoManoManager
 
         if (!lines.Any())
         {
-            await SaveOrderRecordAsync(account, record, data, ManoManoOrderImportStatus.Skipped, 0, ManoManoShipmentStatus.NotRequired, "The order did not contain a positive quantity line.");
+            record = await SaveOrderRecordAsync(account, record, data, ManoManoOrderImportStatus.Skipped, 0, ManoManoShipmentStatus.NotRequired, "The order did not contain a positive quantity line.");
             return record;
         }
 

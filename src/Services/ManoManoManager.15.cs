@@ -14,7 +14,7 @@ public partial class ManoManoManager
     /// Links the account's ManoMano offers to store products by seller SKU,
     /// reading the offer list in both rankings.
     /// </summary>
-    private async Task<(int Matched, int Created, int LinkedSkipped, string Error)> ExecuteOfferSyncAsync(
+    public virtual async Task<(int Matched, int Created, int LinkedSkipped, string Error)> ExecuteOfferSyncAsync(
         int accountId)
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
@@ -25,7 +25,7 @@ public partial class ManoManoManager
         if (!string.IsNullOrEmpty(licenseError))
             return (0, 0, 0, licenseError);
 
-        if (!await _pullCooldownGate.WaitAsync(ManoManoDefaults.ManualRunWait))
+        if (!await _runLock.WaitAsync(ManoManoDefaults.ManualRunWait))
             return (0, 0, 0, "Another ManoMano sync is running, try again later");
 
         var matched = 0;
@@ -45,10 +45,10 @@ public partial class ManoManoManager
                 {
                     var response = await _manoManoHttpClient.GetOffersInfoAsync(
                         account,
-                        updatedAfter: null,
-                        updatedDesc: updatedDesc,
-                        page: page,
-                        limit: ManoManoDefaults.OfferInfoPageSize);
+                        null,
+                        updatedDesc,
+                        page,
+                        ManoManoDefaults.OfferInfoPageSize);
                     if (!response.IsSuccess)
                     {
                         error = response.Error;
@@ -182,7 +182,7 @@ public partial class ManoManoManager
         }
         finally
         {
-            _pullCooldownGate.Release();
+            _runLock.Release();
         }
 
         await _logService.LogAsync(account, ManoManoLogType.Offer,

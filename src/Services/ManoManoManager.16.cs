@@ -30,9 +30,9 @@ public partial class ManoManoManager
             var response = await _manoManoHttpClient.GetOffersInfoAsync(
                 account,
                 skus,
-                includeInvisible: true,
-                pageNum: 1,
-                pageSize: ManoManoDefaults.OfferInfoPageSize);
+                true,
+                1,
+                ManoManoDefaults.OfferInfoPageSize);
 
             if (!response.IsSuccess)
             {
@@ -67,9 +67,9 @@ public partial class ManoManoManager
                 var hiddenResponse = await _manoManoHttpClient.GetOffersInfoAsync(
                     account,
                     hiddenLookupSkus,
-                    includeInvisible: false,
-                    pageNum: 1,
-                    pageSize: ManoManoDefaults.OfferInfoPageSize);
+                    false,
+                    1,
+                    ManoManoDefaults.OfferInfoPageSize);
 
                 lookupDetails = $"{lookupDetails}{Environment.NewLine}{Environment.NewLine}{hiddenResponse.FormatDetails()}";
                 if (hiddenResponse.IsSuccess)
@@ -117,7 +117,7 @@ public partial class ManoManoManager
                 catch (Exception exception)
                 {
                     result.Failed++;
-                    await _logService.LogAsync(account, ManoManoLogType.Offer, ManoManoLogLevel.Error, $"Flag-Update fuer ManoMano-Angebot {GetOfferText(offer)} fehlgeschlagen: {exception.Message}", exception.ToString(), productId: offer.ProductId, manoManoReference: offer.Reference);
+                    await _logService.LogAsync(account, ManoManoLogType.Offer, ManoManoLogLevel.Error, $"Flag-Update fuer ManoMano-Angebot {GetOfferText(offer)} fehlgeschlagen: {exception.Message}", exception.ToString(), productId: offer.ProductId, reference: offer.Reference);
                 }
             }
 

@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
                 currencyWarning = $"The selected currency {ManoManoManager.GetPlatform(account).CurrencyCode} is not published in this store.";
 
             //without explicit offers, continue from the offer where the previous run stopped
-            var fromOfferId = offers == null ? ManoManoManager.AccountOfferIds.GetValueOrDefault(account.Id) : 0;
+            var fromOfferId = offers == null ? _offerConsecutiveFailures.GetValueOrDefault(account.Id) : 0;
             var lastOfferId = fromOfferId;
 
             while (updates.Count < maxUpdates)
@@ -107,7 +107,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
             }
 
             if (offers == null)
-                ManoManoManager.AccountOfferIds[account.Id] = updates.Count >= maxUpdates ? lastOfferId : 0;
+                _offerConsecutiveFailures[account.Id] = updates.Count >= maxUpdates ? lastOfferId : 0;
 
             //send the updates in batches
             var updatedPrices = 0;
@@ -176,9 +176,9 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
             if (!string.IsNullOrEmpty(currencyWarning))
             {
                 //log the missing-currency warning only once per account per day to avoid flooding the hourly log
-                if (!ManoManoManager.PriceWarningDates.TryGetValue(account.Id, out var lastWarningDate) || lastWarningDate < DateTime.UtcNow.AddDays(-1))
+                if (!_offerRetryAfterUtc.TryGetValue(account.Id, out var lastWarningDate) || lastWarningDate < DateTime.UtcNow.AddDays(-1))
                 {
-                    ManoManoManager.PriceWarningDates[account.Id] = DateTime.UtcNow;
+                    _offerRetryAfterUtc[account.Id] = DateTime.UtcNow;
                     await _logService.LogAsync(account, ManoManoLogType.PriceStock, ManoManoLogLevel.Warning, currencyWarning);
                 }
             }

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Marketplace.ManoMano.Api;
 using MelveVo.Plugin.Marketplace.ManoMano.Domain;
-using MelveVo.Plugin.Marketplace.ManoMano.Services.Mapping;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nop.Core;
@@ -15,7 +14,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services;
 
 public partial class ManoManoManager
 {
-    private async Task<bool> ApplyCatalogSearchAsync(ManoManoAccount account, IList<ManoManoOffer> offers, ManoManoRunResult result, bool force)
+    protected virtual async Task<bool> ApplyCatalogSearchAsync(ManoManoAccount account, IList<ManoManoOffer> offers, ManoManoRunResult result, bool force)
     {
         if (!offers.Any())
             return false;
@@ -46,9 +45,9 @@ public partial class ManoManoManager
                     currency,
                     force);
 
-                if (prep.Offer != null)
-                    prepared.Add(prep.Offer);
-                else if (prep.Retryable == false)
+                if (prep.Upload != null)
+                    prepared.Add(prep.Upload);
+                else if (prep.PriceValid == false)
                     result.Failed++;
                 else
                     result.Skipped++;
@@ -132,7 +131,7 @@ public partial class ManoManoManager
                 try
                 {
                     var putResult = results.FirstOrDefault(putItem =>
-                        putItem.References?.Reference == item.Offer.ProductId.ToString()
+                        string.Equals(putItem.Sku, item.Offer.Reference, StringComparison.InvariantCultureIgnoreCase)
                     );
 
                     if (putResult == null)
@@ -144,7 +143,7 @@ public partial class ManoManoManager
 
                     if (putResult.Response?.Status is >= 200 and < 300)
                     {
-                        await ApplyPutSuccessAsync(account, item, putResult, details);
+                        await SubmitOfferAsync(item, putResult, account, details);
                         result.Succeeded++;
                     }
                     else

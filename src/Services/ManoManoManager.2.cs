@@ -18,11 +18,11 @@ public partial class ManoManoManager
         {
             var existingByEan = await _offerService.GetOfferByEanAsync(account.Id, ean);
             if (existingByEan != null)
-                return (null, $"EAN {ean} already belongs to offer {GetExistingOfferText(existingByEan)}");
+                return (null, $"EAN {ean} already belongs to offer {ComposeUniqueId(existingByEan)}");
 
             var existingByReference = await _offerService.GetOfferByReferenceAsync(account.Id, reference);
             if (existingByReference != null)
-                return (null, $"SKU {reference} already belongs to offer {GetExistingOfferText(existingByReference)}");
+                return (null, $"SKU {reference} already belongs to offer {ComposeUniqueId(existingByReference)}");
 
             offer = new ManoManoOffer
             {
@@ -45,7 +45,7 @@ public partial class ManoManoManager
         {
             var existingByEan = await _offerService.GetOfferByEanAsync(account.Id, ean);
             if (existingByEan != null && existingByEan.Id != offer.Id)
-                return (null, $"EAN {ean} already belongs to offer {GetExistingOfferText(existingByEan)}");
+                return (null, $"EAN {ean} already belongs to offer {ComposeUniqueId(existingByEan)}");
 
             offer.Ean = ean;
             offer.Mmid = null;

@@ -35,81 +35,6 @@ public partial class ManoManoManager
     }
 
     /// <summary>
-    /// Applies the data of the platform status requests to the offer rows
-    /// </summary>
-    protected virtual async Task<bool> RefreshOfferRowsAsync(ManoManoAccount account,
-        IList<ManoManoOffer> offers, ManoManoRunResult result)
-    {
-        if (!offers.Any())
-            return false;
-
-        var api = GetApi(account);
-
-        //the number of rows per request is set in the settings, it comes at least 1 and at most the platform maximum
-        var offersPerRequest = Math.Max(1, Math.Min(_esSettings.OffersPerRequest, ManoManoDefaults.MaxOffersPerRequest));
-
-        foreach (var group in offers.Split(offersPerRequest))
-        {
-            //the reference length is limited, the synchronization identifier must be actually set
-            var values = group
-                .Where(offer => !string.IsNullOrEmpty(offer.Pk) && offer.Pk?.Length <= ManoManoDefaults.OfferReferenceMaxLength)
-                .ToDictionary(offer => offer.Pk!);
-
-            if (!values.Any())
-                continue;
-
-            var info = await api.GetOfferInfoAsync(values.Keys.ToList());
-            if (info is null)
-            {
-                foreach (var offer in group)
-                {
-                    result.Failed++;
-                    offer.Attempts++;
-                    offer.LastError = Truncate(api.LastError, 4000);
-                    offer.LastStatusCheckUtc = DateTime.UtcNow;
-                    await _offerService.UpdateOfferAsync(offer);
-                }
-
-                result.Errors.Add($"{account.Name}: {api.LastError}");
-                await _logService.LogAsync(account, ManoManoLogType.Offer, ManoManoLogLevel.Warning,
-                    $"Status request for {account.Name} failed", api.LastError);
-                return true;
-            }
-
-            //the platform status can change after a submission - if the day was not counted yet, do it now
-            if (info.IsOnline is true)
-            {
-                await _offerService.CountLiveOfferAsync(account);
-            }
-
-            var found = new HashSet<int>();
-            foreach (var item in info.Result ?? [])
-            {
-                if (string.IsNullOrEmpty(item.Pk) || !values.TryGetValue(item.Pk, out var offer) || !found.Add(offer.Id))
-                    continue;
-
-                LinkOfferRow(offer, item, info.IsOnline == true);
-                await _offerService.UpdateOfferAsync(offer);
-            }
-
-            foreach (var offer in group)
-            {
-                if (found.Contains(offer.Id))
-                    continue;
-
-                //nothing was found for the row - do not dispatch it, another run will report it
-                if (offer.SubmittedOnUtc is null)
-                    continue;
-
-                result.Failed++;
-                await MarkOfferNotFoundYetAsync(account, offer, api.LastError);
-            }
-        }
-
-        return false;
-    }
-
-    /// <summary>
     /// Groups the rows by the owner account - rows of an account that is not active any more are not dispatched
     /// </summary>
     protected virtual async Task<IList<(ManoManoAccount Account, IList<ManoManoOffer> Offers)>> GroupByAccountAsync(
@@ -145,7 +70,7 @@ public partial class ManoManoManager
             sku = sku[prefix.Length..];
         }
 
-        var (product, combination) = await FindProductByKeyAsync(account.ProductKey, sku);
+        var (product, combination) = await GetProductAndCombinationByKeyAsync(sku, account.ProductKey);
         if (product is not null)
             return (product, combination);
 
@@ -154,7 +79,7 @@ public partial class ManoManoManager
         if (match.Success && int.TryParse(match.Groups["id"].Value, System.Globalization.NumberStyles.None,
             System.Globalization.CultureInfo.InvariantCulture, out var combinationId))
         {
-            var (productByKey, _) = await FindProductByKeyAsync(account.ProductKey, match.Groups["sku"].Value);
+            var (productByKey, _) = await GetProductAndCombinationByKeyAsync(match.Groups["sku"].Value, account.ProductKey);
             if (productByKey is not null)
             {
                 //the combination must belong to the found product
@@ -165,24 +90,6 @@ public partial class ManoManoManager
         }
 
         return (null, null);
-    }
-
-    /// <summary>
-    /// Finds a product by the key of the identifier, the key can be the admin comment or the master SKU
-    /// </summary>
-    protected virtual async Task<(Product? Product, ProductAttributeCombination? Combination)> FindProductByKeyAsync(
-        ProductKey productKey, string key)
-    {
-        switch (productKey)
-        {
-            case ProductKey.Comment:
-                var product = await _productService.GetProductByAdminCommentAsync(key);
-                return (product, null);
-            case ProductKey.Sku:
-                return await _productService.GetProductAndCombinationBySkuAsync(key);
-            default:
-                return (null, null);
-        }
     }
 
     /// <summary>
@@ -226,7 +133,7 @@ public partial class ManoManoManager
         var result = new ManoManoRunResult();
 
         //the run is started by the schedule task and at once by the administration, while the platform works on a request
-        if (!await a.WaitAsync(waitForRun ? ManoManoDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _runLock.WaitAsync(waitForRun ? ManoManoDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -255,17 +162,17 @@ public partial class ManoManoManager
                     //new, changed and not yet synchronized rows are dispatched first, the status checking is filling the pass
                     var limit = Math.Max(1, settings.OffersPerRun);
                     var offers = await _offerService.GetOffersToUploadAsync(account.Id, DateTime.UtcNow, limit);
-                    if (await UploadOfferRowsAsync(account, offers, true, result))
+                    if (await ApplyCatalogSearchAsync(account, offers, result, true))
                         continue;
 
-                    if (offers.Count < limit && await UploadOfferRowsAsync(account, await _offerService.GetChangedOffersAsync(account.Id, limit - offers.Count), false, result))
+                    if (offers.Count < limit && await ApplyCatalogSearchAsync(account, await _offerService.GetChangedOffersAsync(account.Id, limit - offers.Count), result, false))
                         continue;
 
                     //a freshly submitted offer is not on the platform right away and an already found one is not checked again
                     var refreshedOffers = await _offerService.GetOffersToRefreshAsync(account.Id, DateTime.UtcNow.Add(-ManoManoDefaults.StatusRefreshInterval),
                         DateTime.UtcNow.Add(-ManoManoDefaults.SubmittedRefreshDelay), ManoManoDefaults.StatusRefreshPerRun);
 
-                    await RefreshOfferRowsAsync(account, refreshedOffers, new ManoManoRunResult());
+                    await RunOfferInfoAsync(account, refreshedOffers, new ManoManoRunResult());
                 }
                 catch (Exception exception)
                 {
@@ -277,7 +184,7 @@ public partial class ManoManoManager
         }
         finally
         {
-            a.Release();
+            _runLock.Release();
         }
 
         return result;
@@ -350,7 +257,7 @@ public partial class ManoManoManager
             return result;
         }
 
-        if (!await a.WaitAsync(ManoManoDefaults.ManualRunWait))
+        if (!await _runLock.WaitAsync(ManoManoDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -360,12 +267,12 @@ public partial class ManoManoManager
         {
             foreach (var (account, accountOffers) in await GroupByAccountAsync(offers))
             {
-                await UploadOfferRowsAsync(account, accountOffers, true, result);
+                await ApplyCatalogSearchAsync(account, accountOffers, result, true);
             }
         }
         finally
         {
-            a.Release();
+            _runLock.Release();
         }
 
         return result;
@@ -417,7 +324,7 @@ public partial class ManoManoManager
 
         foreach (var (account, accountOffers) in await GroupByAccountAsync(offers))
         {
-            await RefreshOfferRowsAsync(account, accountOffers, result);
+            await RunOfferInfoAsync(account, accountOffers, result);
         }
 
         return result;

@@ -110,7 +110,7 @@ public partial class ManoManoManager
                         await _offerService.UpdateOfferAsync(offer);
                         await _logService.LogAsync(account, ManoManoLogType.Offer, ManoManoLogLevel.Error,
                             $"Removing ManoMano offer {GetOfferText(offer)} failed: {skuError}", outcome.Details,
-                            productId: offer.ProductId, manoManoReference: offer.Reference);
+                            productId: offer.ProductId, reference: offer.Reference);
                         continue;
                     }
 
@@ -125,7 +125,7 @@ public partial class ManoManoManager
                     result.Succeeded++;
                     await _logService.LogAsync(account, ManoManoLogType.Offer, ManoManoLogLevel.Success,
                         $"ManoMano offer {GetOfferText(offer)} has been removed.", outcome.Details,
-                        productId: offer.ProductId, manoManoReference: offer.Reference);
+                        productId: offer.ProductId, reference: offer.Reference);
                 }
             }
         }

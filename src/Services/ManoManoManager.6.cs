@@ -85,7 +85,7 @@ public partial class ManoManoManager
         ManoManoOrderImportStatus importStatus,
         int orderId,
         ManoManoShipmentStatus shipmentStatus,
-        string error)
+        string error = null)
     {
         var now = DateTime.UtcNow;
         var isNew = record is null;
@@ -214,7 +214,7 @@ public partial class ManoManoManager
                         await _logService.LogAsync(account, ManoManoLogType.Order, ManoManoLogLevel.Information,
                             $"Transition {record.OrderReference} cancelled (ManoMano {newStatus}), order {order.CustomOrderNumber}.",
                             orderId: order.Id,
-                            objectCode: record.OrderReference);
+                            reference: record.OrderReference);
                     }
                     catch (Exception exception)
                     {
@@ -223,7 +223,7 @@ public partial class ManoManoManager
                             $"Transition {record.OrderReference} not cancelled (ManoMano {newStatus}), order {order.CustomOrderNumber}. {exception.Message}",
                             exception.ToString(),
                             order.Id,
-                            objectCode: record.OrderReference);
+                            reference: record.OrderReference);
                     }
                 }
             }
@@ -233,7 +233,7 @@ public partial class ManoManoManager
                 await _logService.LogAsync(account, ManoManoLogType.Order, ManoManoLogLevel.Warning,
                     $"ManoMano cancellation status received ({newStatus}), but the order is not cancellable in nopCommerce. {record.OrderReference} order {order.CustomOrderNumber}.",
                     orderId: order.Id,
-                    objectCode: record.OrderReference);
+                    reference: record.OrderReference);
             }
         }
 
@@ -245,6 +245,6 @@ public partial class ManoManoManager
         await _logService.LogAsync(account, ManoManoLogType.Order, ManoManoLogLevel.Information,
             $"Status changed for {record.OrderReference} from {previousStatus} to {newStatus}, order {order.CustomOrderNumber}, order status {order.OrderStatus}, payment {order.PaymentStatus}, shipping {order.ShippingStatus}",
             orderId: order.Id,
-            objectCode: record.OrderReference);
+            reference: record.OrderReference);
     }
 }

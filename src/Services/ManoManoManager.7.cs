@@ -31,8 +31,8 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
                 var order = await _orderService.GetOrderByIdAsync(record.OrderId);
                 if (order != null)
                 {
-                    await ClearAddressAsync(order.BillingAddressId);
-                    await ClearAddressAsync(order.ShippingAddressId);
+                    await EraseShippingAddressPhoneAsync(order.BillingAddressId);
+                    await EraseShippingAddressPhoneAsync(order.ShippingAddressId);
                 }
 
                 record.PiiDeletedOnUtc = DateTime.UtcNow;
@@ -90,7 +90,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
         {
             var result = new ManoManoRunResult();
 
-            if (!await c.WaitAsync(waitForRun ? ManoManoDefaults.ManualRunWait : TimeSpan.Zero))
+            if (!await _offerUpdateLock.WaitAsync(waitForRun ? ManoManoDefaults.ManualRunWait : TimeSpan.Zero))
             {
                 result.IsBusy = true;
                 return result;
@@ -112,7 +112,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
                 {
                     try
                     {
-                        await SyncAccountPriceStockAsync(account, null, Math.Max(1, settings.PriceStockPerRun), false, result);
+                        await RunPriceStockAsync(account, null, result, false, Math.Max(1, settings.PriceStockPerRun));
                     }
                     catch (Exception exception)
                     {
@@ -124,7 +124,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
             }
             finally
             {
-                c.Release();
+                _offerUpdateLock.Release();
             }
 
             return result;
@@ -147,7 +147,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
             result.Skipped = offerIds.Count - offers.Count;
 
-            if (!await c.WaitAsync(ManoManoDefaults.ManualRunWait))
+            if (!await _offerUpdateLock.WaitAsync(ManoManoDefaults.ManualRunWait))
             {
                 result.IsBusy = true;
                 return result;
@@ -163,12 +163,12 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
                         continue;
                     }
 
-                    await SyncAccountPriceStockAsync(account, accountOffers, accountOffers.Count, true, result);
+                    await RunPriceStockAsync(account, accountOffers, result, true, accountOffers.Count);
                 }
             }
             finally
             {
-                c.Release();
+                _offerUpdateLock.Release();
             }
 
             return result;

@@ -163,7 +163,7 @@ public partial class ManoManoManager
     {
         var result = new ManoManoRunResult();
 
-        if (!await g.WaitAsync(waitForRun ? ManoManoDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _shipmentLock.WaitAsync(waitForRun ? ManoManoDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -190,7 +190,7 @@ public partial class ManoManoManager
                             ManoManoDefaults.ShipmentBatchSize);
 
                     if (records.Any())
-                        await SendRecordsShipmentsAsync(account, records, result);
+                        await ShipRecordsAsync(account, records, result);
                 }
                 catch (Exception exception)
                 {
@@ -204,7 +204,7 @@ public partial class ManoManoManager
         }
         finally
         {
-            g.Release();
+            _shipmentLock.Release();
         }
 
         return result;

@@ -73,7 +73,7 @@ public partial class ManoManoManager
 
                 try
                 {
-                    await SendRecordsShipmentsAsync(account, accountRecords, result);
+                    await ShipRecordsAsync(account, accountRecords, result);
                 }
                 catch (Exception exception)
                 {

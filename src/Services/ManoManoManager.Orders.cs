@@ -17,8 +17,7 @@ public partial class ManoManoManager
     {
         var settings = await LoadSettingsAsync();
         var maxAttempts = Math.Max(1, settings.MaxAttempts);
-        var accepted = 0;
-        var failed = 0;
+        var context = new AcceptRunContext { Manager = this, Account = account, MaxAttempts = maxAttempts };
 
         // ManoMano accepts bulk operations in batches, see ManoManoDefaults.BulkOrderBatchSize
         foreach (var chunk in records.Chunk(ManoManoDefaults.BulkOrderBatchSize))
@@ -31,15 +30,15 @@ public partial class ManoManoManager
                 if (response.IsQuotaReached)
                 {
                     await LogQuotaReachedAsync(account, ManoManoLogType.Cancellation, details);
-                    return (accepted, failed, true);
+                    return (context.Accepted, context.Failed, true);
                 }
 
                 foreach (var record in chunk)
-                    await HandleAcceptFailureAsync(record, response.Error, details);
+                    await context.MarkAcceptFailedAsync(record, response.Error, details);
 
                 // Authentication errors will most likely repeat for the next batch as well
                 if (response.StatusCode is (int)HttpStatusCode.Unauthorized or (int)HttpStatusCode.Forbidden)
-                    return (accepted, failed, true);
+                    return (context.Accepted, context.Failed, true);
 
                 continue;
             }
@@ -49,15 +48,15 @@ public partial class ManoManoManager
             {
                 var result = results.FirstOrDefault(entry => string.Equals(entry.OrderReference?.Trim(), record.OrderReference, StringComparison.InvariantCultureIgnoreCase));
                 if (result == null || result.IsSuccess)
-                    await MarkAcceptedAsync(record, details);
+                    await context.MarkAcceptedAsync(record, false, details);
                 else if (result.ErrorMessage?.Contains("less than 2 days", StringComparison.InvariantCultureIgnoreCase) ?? false)
-                    await MarkAcceptedAsync(record, details, orderTooOld: true);
+                    await context.MarkAcceptedAsync(record, true, details);
                 else
-                    await HandleAcceptFailureAsync(record, result.ErrorMessage, details);
+                    await context.MarkAcceptFailedAsync(record, result.ErrorMessage, details);
             }
         }
 
-        return (accepted, failed, false);
+        return (context.Accepted, context.Failed, false);
     }
 
     /// <summary>
@@ -103,7 +102,7 @@ public partial class ManoManoManager
                     continue;
                 }
 
-                await UpdateImportedOrderAsync(account, record, response.Data.Content, syncChanges: true);
+                await UpdateImportedOrderAsync(account, record, response.Data.Content, seenInList: true);
             }
             catch (Exception exception)
             {
@@ -129,7 +128,7 @@ public partial class ManoManoManager
         {
             if (record?.ImportStatus == ManoManoOrderImportStatus.Imported && record.OrderId > 0)
             {
-                await UpdateImportedOrderAsync(account, record, data, syncChanges: true);
+                await UpdateImportedOrderAsync(account, record, data, seenInList: true);
                 result.Succeeded++;
 
                 return false;
@@ -178,11 +177,11 @@ public partial class ManoManoManager
                 return false;
             }
 
-            record = await CreateOrderAsync(account, data, record);
+            record = await ImportOrderAsync(account, data, record);
             if (record.ImportStatus == ManoManoOrderImportStatus.Skipped)
             {
                 await _logService.LogAsync(account, ManoManoLogType.OrderImport, ManoManoLogLevel.Warning,
-                    $"Order skipped: {record.OrderReference} - {record.LastError}", orderId: 0, customerId: 0, orderReference: record.OrderReference);
+                    $"Order skipped: {record.OrderReference} - {record.LastError}", orderId: 0, productId: 0, reference: record.OrderReference);
                 result.Skipped++;
             }
             else
@@ -208,7 +207,7 @@ public partial class ManoManoManager
 
             await SaveOrderRecordAsync(account, current, data, ManoManoOrderImportStatus.Failed, 0, ManoManoShipmentStatus.NotRequired, exception.Message);
             await _logService.LogAsync(account, ManoManoLogType.OrderImport, ManoManoLogLevel.Error,
-                $"Import failed: {orderReference} - {exception.Message}", exception.ToString(), orderReference: orderReference);
+                $"Import failed: {orderReference} - {exception.Message}", exception.ToString(), reference: orderReference);
 
             return true;
         }
@@ -229,7 +228,7 @@ public partial class ManoManoManager
         var result = new ManoManoRunResult();
 
         //the task may be triggered again while the previous run is still in progress
-        if (!await b.WaitAsync(waitForRun ? ManoManoDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _orderLock.WaitAsync(waitForRun ? ManoManoDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
 
@@ -251,7 +250,7 @@ public partial class ManoManoManager
             {
                 try
                 {
-                    await ImportAccountOrdersAsync(account, result);
+                    await ImportOrdersAsync(account, result);
                 }
                 catch (Exception exception)
                 {
@@ -263,7 +262,7 @@ public partial class ManoManoManager
         }
         finally
         {
-            b.Release();
+            _orderLock.Release();
         }
 
         return result;

@@ -1,5 +1,4 @@
 using System.Text;
-using MelveVo.Plugin.Marketplace.ManoMano.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
