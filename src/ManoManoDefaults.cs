@@ -253,7 +253,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// <summary>
         /// Gets the order statuses that are not actionable
         /// </summary>
-        public static string[] NotActionableStatuses { get; } = new[] { "WAITING_PAYMENT", "PENDING" };
+        public static string[] NotActionableStatuses { get; } = new[] { "WAITING_PAYMENT", "REMORSE_PERIOD" };
 
         /// <summary>
         /// Gets the statuses that represent cancelled orders

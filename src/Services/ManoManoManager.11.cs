@@ -13,13 +13,10 @@ using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Media;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Plugins;
 using Nop.Services.Shipping;
 using Nop.Services.Stores;
-using Nop.Services.Tax;
 
 namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 {

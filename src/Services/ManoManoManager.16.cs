@@ -2,17 +2,13 @@ using MelveVo.Plugin.Marketplace.ManoMano.Api;
 using MelveVo.Plugin.Marketplace.ManoMano.Domain;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Media;
 using Nop.Core.Domain.Orders;
 using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Customers;
 using Nop.Services.Localization;
-using Nop.Services.Media;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Security;
-using Nop.Services.Tax;
 
 namespace MelveVo.Plugin.Marketplace.ManoMano.Services;
 

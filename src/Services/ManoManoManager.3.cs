@@ -72,7 +72,7 @@ public partial class ManoManoManager
             : offer.LastRetailPrice;
 
         var stock = await _offerBuilder.GetStockAsync(account, product, combination,
-            hasCombination: offer.CombinationId > 0);
+            isCombinationRow: offer.CombinationId > 0);
         var sentStock = account.UploadStock || isNew || offer.LastStock == null ? stock : offer.LastStock.Value;
 
         var request = ManoManoOfferBuilder.BuildOfferRequest(account, offer, product, isNew, sentPrice.Value, retailPrice,

@@ -17,7 +17,6 @@ using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Stores;
-using Nop.Core.Http.Extensions;
 using Nop.Services;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;

@@ -7,7 +7,6 @@ using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Logging;
-using Nop.Services.Media;
 using Nop.Services.Orders;
 
 namespace MelveVo.Plugin.Marketplace.ManoMano.Services

@@ -137,7 +137,7 @@ public class ManoManoOrderService
     }
 
     /// <summary>
-    /// Gets the orders whose shipments are queued, and the failed ones whose next attempt is due
+    /// Gets the orders whose shipments are queued or partially sent, and the failed ones whose next attempt is due
     /// </summary>
     /// <param name="accountId">Account identifier</param>
     /// <param name="utcNow">Current date and time in UTC</param>
@@ -146,7 +146,7 @@ public class ManoManoOrderService
     {
         return await _orderRepository.Table
             .Where(record => record.AccountId == accountId && record.OrderId > 0
-                && (record.ShipmentStatusId == (int)ManoManoShipmentStatus.Pending
+                && (record.ShipmentStatusId == (int)ManoManoShipmentStatus.Pending || record.ShipmentStatusId == (int)ManoManoShipmentStatus.PartiallySent
                     || record.ShipmentStatusId == (int)ManoManoShipmentStatus.Failed && record.NextShipmentAttemptOnUtc <= utcNow))
             .OrderBy(record => record.Id)
             .Take(limit)

@@ -1,0 +1,89 @@
+// Stand-in for nopCommerce (the host): catalog entities (products, attributes, combinations).
+using Nop.Core.Domain.Stores;
+
+namespace Nop.Core.Domain.Catalog
+{
+    public enum ProductType
+    {
+        SimpleProduct = 5,
+        GroupedProduct = 10
+    }
+
+    public enum ManageInventoryMethod
+    {
+        DontManageStock = 0,
+        ManageStock = 1,
+        ManageStockByAttributes = 2
+    }
+
+    public enum LowStockActivity
+    {
+        Nothing = 0,
+        DisableBuyButton = 1,
+        Unpublish = 2
+    }
+
+    public class Product : BaseEntity, IStoreMappingSupported
+    {
+        public int ProductTypeId { get; set; } = (int)ProductType.SimpleProduct;
+        public ProductType ProductType { get => (ProductType)ProductTypeId; set => ProductTypeId = (int)value; }
+        public string Name { get; set; }
+        public string Sku { get; set; }
+        public string ManufacturerPartNumber { get; set; }
+        public string Gtin { get; set; }
+        public bool VisibleIndividually { get; set; }
+        public bool Published { get; set; }
+        public bool Deleted { get; set; }
+        public bool LimitedToStores { get; set; }
+        public bool IsShipEnabled { get; set; }
+        public bool DisableBuyButton { get; set; }
+        public decimal Price { get; set; }
+        public decimal OldPrice { get; set; }
+        public decimal ProductCost { get; set; }
+        public decimal Weight { get; set; }
+        public int StockQuantity { get; set; }
+        public int OrderMinimumQuantity { get; set; } = 1;
+        public int OrderMaximumQuantity { get; set; } = 10000;
+        public int ManageInventoryMethodId { get; set; }
+        public ManageInventoryMethod ManageInventoryMethod { get => (ManageInventoryMethod)ManageInventoryMethodId; set => ManageInventoryMethodId = (int)value; }
+        public int LowStockActivityId { get; set; }
+        public LowStockActivity LowStockActivity { get => (LowStockActivity)LowStockActivityId; set => LowStockActivityId = (int)value; }
+        public DateTime? AvailableStartDateTimeUtc { get; set; }
+        public DateTime? AvailableEndDateTimeUtc { get; set; }
+        public DateTime CreatedOnUtc { get; set; }
+        public DateTime UpdatedOnUtc { get; set; }
+    }
+
+    public class ProductAttribute : BaseEntity
+    {
+        public string Name { get; set; }
+    }
+
+    public class ProductAttributeMapping : BaseEntity
+    {
+        public int ProductId { get; set; }
+        public int ProductAttributeId { get; set; }
+        public string TextPrompt { get; set; }
+        public int DisplayOrder { get; set; }
+    }
+
+    public class ProductAttributeValue : BaseEntity
+    {
+        public int ProductAttributeMappingId { get; set; }
+        public string Name { get; set; }
+        public decimal PriceAdjustment { get; set; }
+        public bool PriceAdjustmentUsePercentage { get; set; }
+        public int DisplayOrder { get; set; }
+    }
+
+    public class ProductAttributeCombination : BaseEntity
+    {
+        public int ProductId { get; set; }
+        public string AttributesXml { get; set; }
+        public int StockQuantity { get; set; }
+        public string Sku { get; set; }
+        public string ManufacturerPartNumber { get; set; }
+        public string Gtin { get; set; }
+        public decimal? OverriddenPrice { get; set; }
+    }
+}
