@@ -3,6 +3,7 @@ using MelveVo.Plugin.Marketplace.ManoMano.Areas.Admin.Models;
 using MelveVo.Plugin.Marketplace.ManoMano.Areas.Admin.Validators;
 using MelveVo.Plugin.Marketplace.ManoMano.Domain;
 using MelveVo.Plugin.Marketplace.ManoMano.Services;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core.Domain.Catalog;
 using Nop.Core;
@@ -65,14 +66,15 @@ public class AdminTests : PluginTest
     [InlineData("no order")]
     public async Task OrderPanelRendersNothingWhereZonePermissionOrDataSaySo(string missing)
     {
-        var (order, _) = await Host.PlaceOrderAsync("M250001002", ManoManoDefaults.OrderStatusPreparation);
-        var orderId = missing == "no record" ? order.Id + 1 : missing == "no order" ? 0 : order.Id;
+        var (order, record) = await Host.PlaceOrderAsync("M250001002", ManoManoDefaults.OrderStatusPreparation);
+        if (missing == "no record")
+            await Host.Get<ManoManoOrderService>().DeleteAsync(record);
         if (missing != "permission")
             Host.GrantPermissions(View, Accept, ManoManoPermissions.ManageConnections);
 
         var html = missing == "zone"
-            ? await Host.RenderWidgetZoneAsync(AdminWidgetZones.ProductDetailsBlock, new OrderModel { Id = order.Id })
-            : await RenderOrderAsync(orderId);
+            ? await Host.RenderWidgetZoneAsync(AdminWidgetZones.OrderDetailsBlock, new ProductModel { Id = order.Id })
+            : await RenderOrderAsync(missing == "no order" ? 0 : order.Id);
 
         Assert.Equal(string.Empty, html);
     }
@@ -103,11 +105,15 @@ public class AdminTests : PluginTest
     }
 
     [Fact]
-    public async Task ProductPanelShowsTheQueuedOffersOfEachActiveAccount()
+    public async Task ProductPanelShowsTheQueuedOffersOfTheProductForTheActiveAccounts()
     {
         await Manager.EnqueueProductsAsync(1, [1, 3]);
+        var offer = (await Host.Get<ManoManoOfferService>().GetOffersByProductAsync(3, 1)).Single();
+        (offer.IdMeLink, offer.LastStock) = ("p/drill-bits-77", 7);
+        await Host.Get<ManoManoOfferService>().UpdateOfferAsync(offer);
         await Host.Get<ManoManoLogService>().LogAsync(null, ManoManoLogType.Offer, ManoManoLogLevel.Info, "seen", productId: 3);
         await HideBlockAsync(ManoManoDefaults.HideProductBlock);
+        await Host.Get<ManoManoAccountService>().InsertAccountAsync(new ManoManoAccount { Name = "ManoMano Belgium", Platform = "BE" });
         Host.GrantPermissions(ManoManoPermissions.ManageConnections);
 
         var html = await RenderProductAsync(3);
@@ -116,11 +122,13 @@ public class AdminTests : PluginTest
         Assert.Contains("<p>Log records: 1</p>", html);
         Assert.Contains("ManoMano offers: Drill bit set</div>", html);
         Assert.Contains("<h4 class=\"manomano-account\" data-id=\"1\">ManoMano France", html);
+        Assert.DoesNotContain("ManoMano Belgium", html);
         var row = Assert.Single(html.Split("<tr class=\"manomano-offer\"").Skip(1));
         Assert.Contains("<td>Drill bit set #1</td>", row);
         Assert.Contains("<td>4012345678901</td>", row);
-        Assert.Contains("<td>SKU-COMBO</td>", row);
+        Assert.Contains("<a href=\"https://maison-et-travaux.manomano.fr/p/drill-bits-77\">SKU-COMBO</a>", row);
         Assert.Contains("<td>Pending</td>", row);
+        Assert.Contains("<td>7</td>", row);
         Assert.DoesNotContain("manomano-ineligible", html);
     }
 
@@ -149,18 +157,19 @@ public class AdminTests : PluginTest
         }
         await Host.Get<ManoManoAccountService>().UpdateAccountAsync(account);
         if (change != "permission")
-            Host.GrantPermissions(ManoManoPermissions.ManageConnections, View);
+            Host.GrantPermissions(ManoManoPermissions.ManageConnections);
 
         var html = change == "zone"
-            ? await Host.RenderWidgetZoneAsync(AdminWidgetZones.OrderDetailsBlock, new ProductModel { Id = productId })
+            ? await Host.RenderWidgetZoneAsync(AdminWidgetZones.ProductDetailsBlock, new OrderModel { Id = productId })
             : await RenderProductAsync(productId);
 
         if (reason == string.Empty)
             Assert.Equal(string.Empty, html);
-        else if (reason == null)
-            Assert.DoesNotContain("manomano-ineligible", html);
         else
-            Assert.Contains($"<p class=\"manomano-ineligible\">{reason}</p>", html);
+        {
+            Assert.Contains($"ManoMano offers: {product.Name}</div>", html);
+            Assert.Equal(reason, Regex.Match(html, "<p class=\"manomano-ineligible\">(.*)</p>").Groups[1].Value is { Length: > 0 } shown ? shown : null);
+        }
     }
 
     private static AccountModel ValidAccount() => new()
