@@ -90,7 +90,7 @@ public class ManoManoOfferBuilderTests : PluginTest
     [InlineData(1, false, ManageInventoryMethod.ManageStock, 0, 0, false, 0)]
     [InlineData(1, false, ManageInventoryMethod.DontManageStock, 2, 0, true, 8)]
     [InlineData(3, true, ManageInventoryMethod.ManageStockByAttributes, 0, 0, true, 7)]
-    [InlineData(3, false, ManageInventoryMethod.ManageStockByAttributes, 0, 0, true, 0)]
+    [InlineData(3, false, ManageInventoryMethod.ManageStockByAttributes, 0, 0, true, 0)] //a combination row whose combination is gone
     public async Task StockFollowsTheInventoryMethodReserveAndCap(int productId, bool withCombination, ManageInventoryMethod method, int reserve, int cap, bool published, int expected)
     {
         var account = await GetAccountAsync();
@@ -98,7 +98,6 @@ public class ManoManoOfferBuilderTests : PluginTest
         var product = await ProductAsync(productId);
         (product.ManageInventoryMethod, product.Published) = (method, published);
 
-        //a combination row without its combination (deleted) has no stock
         var stock = await Builder.GetStockAsync(account, product, withCombination ? await CombinationAsync() : null, isCombinationRow: productId == 3);
 
         Assert.Equal(expected, stock);
