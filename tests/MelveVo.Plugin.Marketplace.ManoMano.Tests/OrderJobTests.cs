@@ -190,14 +190,20 @@ public class OrderJobTests : OrderTest
     {
         var (closed, record) = await Host.PlaceOrderAsync("M250001003", ManoManoDefaults.OrderStatusShipped);
         record.StatusUpdatedUtc = DateTime.UtcNow.AddDays(-91);
+        var billing = new Address { FirstName = "Jeanne", LastName = "Martin", Company = "Martin SARL", City = "Lyon", PhoneNumber = "0600000000" };
+        await Host.Get<IRepository<Address>>().InsertAsync(billing);
+        closed.BillingAddressId = billing.Id;
         var (recent, recentRecord) = await Host.PlaceOrderAsync("M250001004", ManoManoDefaults.OrderStatusShipped);
         recentRecord.StatusUpdatedUtc = DateTime.UtcNow.AddDays(-89);
 
         await RunImportTaskAsync();
 
-        var address = Table<Address>().Single(address => address.Id == closed.ShippingAddressId);
-        Assert.Equal((ManoManoDefaults.PiiRemovedText, ManoManoDefaults.PiiRemovedText, ManoManoDefaults.PiiRemovedText, null, "Paris"),
-            (address.FirstName, address.LastName, address.Address1, address.PhoneNumber, address.City));
+        foreach (var address in Table<Address>().Where(address => address.Id == closed.ShippingAddressId || address.Id == closed.BillingAddressId))
+        {
+            Assert.Equal((ManoManoDefaults.PiiRemovedText, ManoManoDefaults.PiiRemovedText, ManoManoDefaults.PiiRemovedText, null, null),
+                (address.FirstName, address.LastName, address.Address1, address.PhoneNumber, address.Company));
+        }
+        Assert.Equal(["Paris", "Lyon"], Table<Address>().Where(address => address.FirstName == ManoManoDefaults.PiiRemovedText).Select(address => address.City));
         Assert.NotNull(record.PiiDeletedOnUtc);
         Assert.Equal("Jeanne", Table<Address>().Single(address => address.Id == recent.ShippingAddressId).FirstName);
     }
