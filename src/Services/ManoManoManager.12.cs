@@ -50,8 +50,8 @@ public partial class ManoManoManager
             var vatRate = ParseRate(line.VatRate);
             var unitInclTax = line.Price?.Amount ?? 0M;
             var unitExclTax = line.PriceExcludingVat?.Amount ?? GetAmountExclTax(unitInclTax, vatRate);
-            var lineInclTax = unitInclTax * line.Quantity;
-            var lineExclTax = GetAmountExclTax(lineInclTax, vatRate);
+            var lineInclTax = line.TotalPrice?.Amount ?? unitInclTax * line.Quantity;
+            var lineExclTax = line.TotalPriceExcludingVat?.Amount ?? GetAmountExclTax(lineInclTax, vatRate);
             var (mapped, combination) = await FindOrderItemProductAsync(account, line, await ConvertToPrimaryCurrencyAsync(unitInclTax));
             if (mapped is null)
             {
