@@ -21,6 +21,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
@@ -196,11 +197,13 @@ public sealed class ExampleHost : IAsyncDisposable
     /// </summary>
     public async Task<(Order Order, ManoManoOrder Record)> PlaceOrderAsync(string orderReference, string status, int quantity = 2)
     {
+        var customer = new Customer { CustomerGuid = Guid.NewGuid(), Email = $"{orderReference}@buyer.example", FirstName = "Jeanne", LastName = "Martin", Active = true, CreatedOnUtc = DateTime.UtcNow };
+        await Get<IRepository<Customer>>().InsertAsync(customer);
         var address = new Address { FirstName = "Jeanne", LastName = "Martin", Address1 = "1 rue de la Paix", City = "Paris", ZipPostalCode = "75002", CountryId = 1, PhoneNumber = "0600000000" };
         await Get<IRepository<Address>>().InsertAsync(address);
         var order = new Order
         {
-            StoreId = 1, OrderGuid = Guid.NewGuid(), CustomerId = 1, OrderStatus = OrderStatus.Processing, PaymentStatus = PaymentStatus.Paid,
+            StoreId = 1, OrderGuid = Guid.NewGuid(), CustomerId = customer.Id, OrderStatus = OrderStatus.Processing, PaymentStatus = PaymentStatus.Paid,
             ShippingStatus = ShippingStatus.NotYetShipped, BillingAddressId = address.Id, ShippingAddressId = address.Id, OrderTotal = 39.80M * quantity / 2,
             ShippingMethod = "ZENDATRA_ManoMano_ FR", ShippingRateComputationMethodSystemName = ManoManoDefaults.SystemName, CreatedOnUtc = DateTime.UtcNow
         };

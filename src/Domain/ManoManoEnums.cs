@@ -242,7 +242,7 @@ public enum ManoManoLogType
     Acceptance = 60,
 
     /// <summary>
-    /// Order acceptance result
+    /// Order acceptance or cancellation at ManoMano
     /// </summary>
     Cancellation = 70,
 
