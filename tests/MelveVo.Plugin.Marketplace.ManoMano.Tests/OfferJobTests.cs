@@ -167,10 +167,7 @@ public class OfferJobTests : PluginTest
         Assert.Equal((Online, 25), (Offer("SKU-1").Status, ApiOffer("SKU-1").Stock));
 
         var updates = new List<OfferUpdateItem> { new() { Sku = "SKU-1", Stock = new() { Quantity = 0 } }, new() { Sku = "SKU-UNKNOWN", Stock = new() { Quantity = 0 } } };
-        var method = typeof(ManoManoManager).GetMethod("SendOfferUpdatesAsync", BindingFlags.Instance | BindingFlags.NonPublic);
-        var task = (Task)method.Invoke(Manager, [await GetAccountAsync(), updates]);
-        await task;
-        var outcome = task.GetType().GetProperty("Result").GetValue(task);
+        var outcome = await BehindLicenceAsync<object>("SendOfferUpdatesAsync", await GetAccountAsync(), updates);
 
         Assert.Null(outcome.GetType().GetProperty("Error").GetValue(outcome));
         var skuError = Assert.Single((IDictionary<string, string>)outcome.GetType().GetProperty("SkuErrors").GetValue(outcome));

@@ -44,12 +44,11 @@ public abstract class OrderTest : PluginTest
         return account;
     }
 
-    /// <summary>The import of one account behind the licence check (two ImportOrdersAsync take two arguments)</summary>
+    /// <summary>The import of one account behind the licence check</summary>
     protected async Task<ManoManoRunResult> ImportAsync(ManoManoAccount account)
     {
         var result = new ManoManoRunResult();
-        await (Task)typeof(ManoManoManager).GetMethod("ImportOrdersAsync", Members, [typeof(ManoManoAccount), typeof(ManoManoRunResult)])!
-            .Invoke(Manager, [account, result]);
+        await BehindLicenceAsync<object>("ImportOrdersAsync", account, result);
         return result;
     }
 

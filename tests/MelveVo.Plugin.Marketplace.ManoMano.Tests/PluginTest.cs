@@ -44,10 +44,11 @@ public abstract class PluginTest : IAsyncLifetime
     protected async Task<T> BehindLicenceAsync<T>(string methodName, params object[] args)
     {
         var method = typeof(ManoManoManager).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-            .Single(candidate => candidate.Name == methodName && candidate.GetParameters().Length == args.Length);
+            .Single(candidate => candidate.Name == methodName && candidate.GetParameters().Length == args.Length
+                && candidate.GetParameters().Zip(args).All(pair => pair.Second is null || pair.First.ParameterType.IsInstanceOfType(pair.Second)));
         var task = (Task)method.Invoke(Manager, args);
         await task;
 
-        return task is Task<T> typed ? typed.Result : default;
+        return method.ReturnType.IsGenericType ? (T)method.ReturnType.GetProperty("Result").GetValue(task) : default;
     }
 }
