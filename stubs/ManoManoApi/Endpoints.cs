@@ -187,7 +187,6 @@ public static class ManoManoEndpoints
             offer.Stock = (int?)Dec(node["stock"]) ?? 0;
             offer.Price = Dec(node["pricing"]?["price_vat_included"]) ?? 0;
             offer.RetailPrice = Dec(node["pricing"]?["retail_price_vat_included"]);
-            offer.EcoParticipation = Dec(node["pricing"]?["eco_participation"]);
             offer.Shipping = node["shipping"]?.DeepClone();
             offer.Packaging = node["packaging"]?.DeepClone();
             offer.IdMe = product.Mmid;
@@ -211,9 +210,10 @@ public static class ManoManoEndpoints
     static IResult OffersInfo(HttpRequest req, ManoManoApiState state, StubSeller seller)
     {
         var skus = req.Query["skus"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // offersType=full lists the offers that are not online; both callers read its rows as not visible
         var full = string.Equals(req.Query["offersType"], "full", StringComparison.OrdinalIgnoreCase);
         var (rows, pagination) = Page(req, state.Offers
-            .Where(o => o.SellerContractId == seller.SellerContractId && (skus.Length == 0 || skus.Contains(o.Sku)) && (full || o.IsOnline))
+            .Where(o => o.SellerContractId == seller.SellerContractId && (skus.Length == 0 || skus.Contains(o.Sku)) && full != o.IsOnline)
             .OrderBy(o => o.Sku, StringComparer.Ordinal).ToList(), "limit");
         return Json(new
         {
