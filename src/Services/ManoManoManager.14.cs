@@ -16,7 +16,7 @@ public partial class ManoManoManager
     /// Inbound order import per account: fetches changed orders page by page, imports them,
     /// auto-accepts pending orders, reconciles order states and advances the sync cursor.
     /// </summary>
-    protected virtual async Task ImportOrdersAsync(ManoManoAccount account, ManoManoRunResult result)
+    private async Task ImportOrdersAsync(ManoManoAccount account, ManoManoRunResult result)
     {
         var startedUtc = DateTime.UtcNow;
         var fromUtc = (account.LastOrdersSyncUtc ?? account.ImportOrdersFromUtc ?? account.CreatedOnUtc)

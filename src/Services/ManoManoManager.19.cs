@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services;
 
 public partial class ManoManoManager
 {
-    protected virtual async Task<bool> ApplyCatalogSearchAsync(ManoManoAccount account, IList<ManoManoOffer> offers, ManoManoRunResult result, bool force)
+    private async Task<bool> ApplyCatalogSearchAsync(ManoManoAccount account, IList<ManoManoOffer> offers, ManoManoRunResult result, bool force)
     {
         if (!offers.Any())
             return false;
