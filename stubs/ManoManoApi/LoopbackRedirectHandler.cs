@@ -10,9 +10,6 @@ public class LoopbackRedirectHandler : DelegatingHandler
 {
     public LoopbackRedirectHandler(Uri target) => Target = target ?? throw new ArgumentNullException(nameof(target));
 
-    public LoopbackRedirectHandler(Uri target, HttpMessageHandler innerHandler) : base(innerHandler) =>
-        Target = target ?? throw new ArgumentNullException(nameof(target));
-
     public Uri Target { get; }
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -21,22 +18,9 @@ public class LoopbackRedirectHandler : DelegatingHandler
         return base.SendAsync(request, cancellationToken);
     }
 
-    protected override HttpResponseMessage Send(HttpRequestMessage request, CancellationToken cancellationToken)
-    {
-        Rewrite(request);
-        return base.Send(request, cancellationToken);
-    }
-
     void Rewrite(HttpRequestMessage request)
     {
         if (request.RequestUri is { IsAbsoluteUri: true } uri)
             request.RequestUri = new UriBuilder(uri) { Scheme = Target.Scheme, Host = Target.Host, Port = Target.Port }.Uri;
     }
-}
-
-public static class LoopbackRedirectExtensions
-{
-    /// <summary>services.AddHttpClient&lt;ManoManoHttpClient&gt;().RedirectTo(server.BaseAddress)</summary>
-    public static IHttpClientBuilder RedirectTo(this IHttpClientBuilder builder, Uri target) =>
-        builder.AddHttpMessageHandler(() => new LoopbackRedirectHandler(target));
 }

@@ -43,11 +43,6 @@ public sealed class ManoManoApiServer : IAsyncDisposable
         return new ManoManoApiServer(app, state, GetAddress(app));
     }
 
-    /// <summary>A handler sending the plugin's requests to this server.</summary>
-    public LoopbackRedirectHandler CreateRedirectHandler() => new(BaseAddress);
-
-    public Task StopAsync() => _app.StopAsync();
-
     public async ValueTask DisposeAsync()
     {
         try { await _app.StopAsync(); } catch (ObjectDisposedException) { }

@@ -45,7 +45,6 @@ public class StubOffer
     public int Stock { get; set; }
     public decimal Price { get; set; }
     public decimal? RetailPrice { get; set; }
-    public decimal? EcoParticipation { get; set; }
     public JsonNode Shipping { get; set; }
     public JsonNode Packaging { get; set; }
     public bool IsOnline { get; set; }

@@ -283,7 +283,7 @@ public class AdminTests : PluginTest
     [Fact]
     public async Task RunResultTextCountsTheRunAndAddsItsErrors()
     {
-        await Host.Get<ILocalizationService>().AddOrUpdateLocaleResourceAsync("Test.Run", "{0} processed, {1} sent, {2} failed, {3} skipped");
+        await Host.Get<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Test.Run"] = "{0} processed, {1} sent, {2} failed, {3} skipped" });
         await Manager.EnqueueProductsAsync(1, [1]);
         var factory = Host.Get<ManoManoModelFactory>();
 

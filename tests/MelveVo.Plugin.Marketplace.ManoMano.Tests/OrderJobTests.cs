@@ -4,11 +4,11 @@ using MelveVo.Plugin.Marketplace.ManoMano.Services;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Data;
 using Nop.Services.Configuration;
-using Nop.Services.Customers;
 using Nop.Services.Orders;
 using Nop.Services.ScheduleTasks;
 using Nop.Services.Shipping;
@@ -113,7 +113,7 @@ public class OrderJobTests : OrderTest
 
         //relay point order: own customer, relay in the shipping address only, items, totals and tax rates, stock
         var relay = StoreOrder("M250001001");
-        var customer = await Host.Get<ICustomerService>().GetCustomerByIdAsync(relay.CustomerId);
+        var customer = Table<Customer>().Single(customer => customer.Id == relay.CustomerId);
         Assert.Equal(("marie.dupont.m1@marketplace.example", "Dupont"), (customer.Email, customer.LastName));
         var shippingAddress = Table<Address>().Single(address => address.Id == relay.ShippingAddressId);
         Assert.Equal(("Lyon", "Relay Relais Pickup Tabac du Parc, 4 place du Parc, 69006 Lyon"), (shippingAddress.City, shippingAddress.Address2));

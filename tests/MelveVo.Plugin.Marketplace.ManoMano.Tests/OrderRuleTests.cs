@@ -107,7 +107,7 @@ public class OrderRuleTests : OrderTest
             return;
         }
 
-        var customer = await Host.Get<ICustomerService>().GetCustomerByIdAsync(StoreOrder("M250001001").CustomerId);
+        var customer = Table<Customer>().Single(customer => customer.Id == StoreOrder("M250001001").CustomerId);
         Assert.Equal((expectedEmail, oneCustomer || storeCustomerEmail != null ? null : "Marie"), (customer.Email, customer.FirstName));
         Assert.True(await Host.Get<ICustomerService>().IsInCustomerRoleAsync(customer, ManoManoDefaults.CustomerRoleSystemName));
 

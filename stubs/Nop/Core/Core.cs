@@ -45,15 +45,12 @@ namespace Nop.Core
     public class NopException : Exception
     {
         public NopException(string message) : base(message) { }
-
-        public NopException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     /// <summary>Work context: the customer the current request works for</summary>
     public interface IWorkContext
     {
         Task<Customer> GetCurrentCustomerAsync();
-        Task SetCurrentCustomerAsync(Customer customer = null);
     }
 }
 

@@ -26,10 +26,7 @@ namespace Nop.Data.Migrations
         public NopMigrationAttribute(string dateTime, string description, MigrationProcessType processType = MigrationProcessType.NoMatter)
             : base(GetVersion(dateTime), description)
         {
-            ProcessType = processType;
         }
-
-        public MigrationProcessType ProcessType { get; }
 
         private static long GetVersion(string dateTime)
         {
@@ -73,13 +70,6 @@ namespace Nop.Data.Extensions
                 foreach (var type in types.Where(t => t.IsClass && !t.IsAbstract && typeof(INameCompatibility).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null))
                     yield return (INameCompatibility)Activator.CreateInstance(type);
             }
-        }
-
-        /// <summary>Gets the table name of an entity (from INameCompatibility, else the type name)</summary>
-        public static string GetTableName(Type entityType)
-        {
-            return GetNameCompatibilities(entityType).Select(c => c.TableNames.GetValueOrDefault(entityType)).FirstOrDefault(n => !string.IsNullOrEmpty(n))
-                ?? entityType.Name;
         }
 
         /// <summary>Creates the table of an entity: Id (identity primary key) and a column per public settable property</summary>

@@ -119,14 +119,11 @@ namespace System.Linq
     public static class AsyncIQueryableExtensions
     {
         public static Task<List<T>> ToListAsync<T>(this IQueryable<T> source) => Task.FromResult(source.ToList());
-        public static Task<T[]> ToArrayAsync<T>(this IQueryable<T> source) => Task.FromResult(source.ToArray());
         public static Task<T> FirstOrDefaultAsync<T>(this IQueryable<T> source) => Task.FromResult(source.FirstOrDefault());
         public static Task<T> FirstOrDefaultAsync<T>(this IQueryable<T> source, Expressions.Expression<Func<T, bool>> predicate) =>
             Task.FromResult(source.FirstOrDefault(predicate));
-        public static Task<bool> AnyAsync<T>(this IQueryable<T> source) => Task.FromResult(source.Any());
         public static Task<bool> AnyAsync<T>(this IQueryable<T> source, Expressions.Expression<Func<T, bool>> predicate) =>
             Task.FromResult(source.Any(predicate));
-        public static Task<int> CountAsync<T>(this IQueryable<T> source) => Task.FromResult(source.Count());
         public static Task<int> CountAsync<T>(this IQueryable<T> source, Expressions.Expression<Func<T, bool>> predicate) =>
             Task.FromResult(source.Count(predicate));
     }

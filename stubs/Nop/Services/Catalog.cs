@@ -81,7 +81,6 @@ namespace Nop.Services.Catalog
         Task<IList<ProductAttributeCombination>> GetAllProductAttributeCombinationsAsync(int productId);
         Task<ProductAttributeCombination> GetProductAttributeCombinationByIdAsync(int productAttributeCombinationId);
         Task<ProductAttributeCombination> GetProductAttributeCombinationBySkuAsync(string sku);
-        Task InsertProductAttributeCombinationAsync(ProductAttributeCombination combination);
         Task UpdateProductAttributeCombinationAsync(ProductAttributeCombination combination);
     }
 
@@ -110,7 +109,6 @@ namespace Nop.Services.Catalog
             return await _combinationRepository.Table.Where(c => c.Sku == sku && liveProducts.Contains(c.ProductId)).OrderBy(c => c.Id).FirstOrDefaultAsync();
         }
 
-        public Task InsertProductAttributeCombinationAsync(ProductAttributeCombination combination) => _combinationRepository.InsertAsync(combination);
         public Task UpdateProductAttributeCombinationAsync(ProductAttributeCombination combination) => _combinationRepository.UpdateAsync(combination);
     }
 

@@ -219,8 +219,6 @@ namespace Nop.Services.Stores
     public interface IStoreMappingService
     {
         Task<bool> AuthorizeAsync<TEntity>(TEntity entity, int storeId) where TEntity : BaseEntity, IStoreMappingSupported;
-
-        Task InsertStoreMappingAsync<TEntity>(TEntity entity, int storeId) where TEntity : BaseEntity, IStoreMappingSupported;
     }
 
     public class StoreMappingService : IStoreMappingService
@@ -239,12 +237,6 @@ namespace Nop.Services.Stores
 
             var entityName = entity.GetType().Name;
             return await _storeMappingRepository.Table.AnyAsync(m => m.EntityName == entityName && m.EntityId == entity.Id && m.StoreId == storeId);
-        }
-
-        public Task InsertStoreMappingAsync<TEntity>(TEntity entity, int storeId) where TEntity : BaseEntity, IStoreMappingSupported
-        {
-            ArgumentNullException.ThrowIfNull(entity);
-            return _storeMappingRepository.InsertAsync(new StoreMapping { EntityId = entity.Id, EntityName = entity.GetType().Name, StoreId = storeId });
         }
     }
 }
@@ -269,7 +261,6 @@ namespace Nop.Services.Logging
     {
         Task<Log> InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null);
         Task InformationAsync(string message, Exception exception = null, Customer customer = null);
-        Task WarningAsync(string message, Exception exception = null, Customer customer = null);
         Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
     }
 
@@ -296,8 +287,6 @@ namespace Nop.Services.Logging
 
         public Task InformationAsync(string message, Exception exception = null, Customer customer = null) =>
             InsertLogAsync(LogLevel.Information, message, exception?.ToString() ?? string.Empty, customer);
-        public Task WarningAsync(string message, Exception exception = null, Customer customer = null) =>
-            InsertLogAsync(LogLevel.Warning, message, exception?.ToString() ?? string.Empty, customer);
         public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) =>
             InsertLogAsync(LogLevel.Error, message, exception?.ToString() ?? string.Empty, customer);
     }

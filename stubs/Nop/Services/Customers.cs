@@ -18,7 +18,6 @@ namespace Nop.Services.Customers
 {
     public interface ICustomerService
     {
-        Task<Customer> GetCustomerByIdAsync(int customerId);
         Task<Customer> GetCustomerByEmailAsync(string email);
         Task InsertCustomerAsync(Customer customer);
         Task UpdateCustomerAsync(Customer customer);
@@ -47,7 +46,6 @@ namespace Nop.Services.Customers
             _mappingRepository = mappingRepository;
         }
 
-        public Task<Customer> GetCustomerByIdAsync(int customerId) => _customerRepository.GetByIdAsync(customerId);
         public async Task<Customer> GetCustomerByEmailAsync(string email)
         {
             if (string.IsNullOrWhiteSpace(email))
@@ -99,7 +97,6 @@ namespace Nop.Services.Security
         string CreateSaltKey(int size);
         string CreatePasswordHash(string password, string saltkey, string passwordFormat);
         string EncryptText(string plainText, string encryptionPrivateKey = "");
-        string DecryptText(string cipherText, string encryptionPrivateKey = "");
     }
 
     /// <summary>Salted hashes (SHA1/SHA256/SHA384/SHA512/MD5) and AES text encryption</summary>
@@ -142,17 +139,6 @@ namespace Nop.Services.Security
             var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(plainText), iv);
             return Convert.ToBase64String(iv.Concat(cipher).ToArray());
         }
-
-        public string DecryptText(string cipherText, string encryptionPrivateKey = "")
-        {
-            if (string.IsNullOrEmpty(cipherText))
-                return cipherText;
-
-            var data = Convert.FromBase64String(cipherText);
-            using var aes = Aes.Create();
-            aes.Key = GetKey(encryptionPrivateKey);
-            return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16)));
-        }
     }
 
     public interface IPermissionService
@@ -168,12 +154,6 @@ namespace Nop.Services.Security
         {
             lock (_granted)
                 _granted.UnionWith(permissionSystemNames);
-        }
-
-        public void Revoke(params string[] permissionSystemNames)
-        {
-            lock (_granted)
-                _granted.ExceptWith(permissionSystemNames);
         }
 
         public Task<bool> AuthorizeAsync(string permissionSystemName)

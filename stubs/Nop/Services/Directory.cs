@@ -161,7 +161,6 @@ namespace Nop.Services.Localization
         Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct;
 
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
-        Task AddOrUpdateLocaleResourceAsync(string resourceName, string resourceValue, string languageCulture = null);
         Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
     }
 
@@ -218,22 +217,16 @@ namespace Nop.Services.Localization
             }
         }
 
-        private async Task<IList<int>> GetLanguageIdsAsync(Func<Language, bool> predicate)
+        private async Task<IList<int>> GetLanguageIdsAsync()
         {
-            var ids = (await _languageService.GetAllLanguagesAsync(showHidden: true)).Where(predicate).Select(l => l.Id).ToList();
+            var ids = (await _languageService.GetAllLanguagesAsync(showHidden: true)).Select(l => l.Id).ToList();
             return ids.Any() ? ids : [0];
         }
 
         public async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
         {
             ArgumentNullException.ThrowIfNull(resources);
-            await SaveAsync(resources, languageId.HasValue ? [languageId.Value] : await GetLanguageIdsAsync(_ => true));
-        }
-
-        public async Task AddOrUpdateLocaleResourceAsync(string resourceName, string resourceValue, string languageCulture = null)
-        {
-            var languageIds = await GetLanguageIdsAsync(l => languageCulture == null || string.Equals(l.LanguageCulture, languageCulture, StringComparison.OrdinalIgnoreCase));
-            await SaveAsync(new Dictionary<string, string> { [resourceName] = resourceValue }, languageIds);
+            await SaveAsync(resources, languageId.HasValue ? [languageId.Value] : await GetLanguageIdsAsync());
         }
 
         public async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)

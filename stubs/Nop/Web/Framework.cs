@@ -12,7 +12,7 @@ using Nop.Services.Localization;
 
 namespace Nop.Web.Framework
 {
-    /// <summary>Work context: the customer the host set, else a guest customer created once</summary>
+    /// <summary>Work context: a guest customer created once</summary>
     public class WebWorkContext : IWorkContext
     {
         private readonly IRepository<Customer> _customerRepository;
@@ -38,13 +38,6 @@ namespace Nop.Web.Framework
             {
                 _lock.Release();
             }
-        }
-
-        public async Task SetCurrentCustomerAsync(Customer customer = null)
-        {
-            await _lock.WaitAsync();
-            _currentCustomer = customer;
-            _lock.Release();
         }
     }
 }
@@ -75,34 +68,11 @@ namespace Nop.Web.Framework.Models
         public virtual int Id { get; set; }
     }
 
-    /// <summary>Paging request of a grid (DataTables: draw, start, length)</summary>
-    public record BaseSearchModel : BaseNopModel
-    {
-        public string Draw { get; set; }
-        public int Start { get; set; }
-        public int Length { get; set; } = 15;
+    /// <summary>Search request of a grid</summary>
+    public record BaseSearchModel : BaseNopModel;
 
-        public int Page => Length > 0 ? Start / Length + 1 : 1;
-
-        public int PageSize => Length > 0 ? Length : 15;
-
-        public string AvailablePageSizes { get; set; } = "15, 50, 100";
-
-        public void SetGridPageSize(int pageSize = 15, string availablePageSizes = null)
-        {
-            Start = 0;
-            Length = pageSize;
-            AvailablePageSizes = availablePageSizes ?? AvailablePageSizes;
-        }
-    }
-
-    public record BasePagedListModel<T> : BaseNopModel where T : BaseNopModel
-    {
-        public IEnumerable<T> Data { get; set; }
-        public string Draw { get; set; }
-        public int RecordsFiltered { get; set; }
-        public int RecordsTotal { get; set; }
-    }
+    /// <summary>Rows of a grid</summary>
+    public record BasePagedListModel<T> : BaseNopModel where T : BaseNopModel;
 }
 
 namespace Nop.Web.Framework.Mvc

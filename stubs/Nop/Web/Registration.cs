@@ -39,7 +39,7 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
             services.AddSingleton<IRepository<CustomerRole>>(_ =>
             {
                 var roles = new Repository<CustomerRole>();
-                var names = new[] { NopCustomerDefaults.AdministratorsRoleName, NopCustomerDefaults.RegisteredRoleName, NopCustomerDefaults.GuestsRoleName, NopCustomerDefaults.VendorsRoleName };
+                var names = new[] { NopCustomerDefaults.RegisteredRoleName, NopCustomerDefaults.GuestsRoleName };
                 roles.InsertAsync(names.Select(name => new CustomerRole { Name = name, SystemName = name, Active = true, IsSystemRole = true }).ToList()).GetAwaiter().GetResult();
                 return roles;
             });

@@ -59,9 +59,7 @@ namespace Nop.Core.Domain.Customers
 
     public static class NopCustomerDefaults
     {
-        public static string AdministratorsRoleName => "Administrators";
         public static string RegisteredRoleName => "Registered";
         public static string GuestsRoleName => "Guests";
-        public static string VendorsRoleName => "Vendors";
     }
 }

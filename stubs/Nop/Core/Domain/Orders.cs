@@ -150,9 +150,7 @@ namespace Nop.Core.Domain.Shipping
     {
         public int OrderId { get; set; }
         public string TrackingNumber { get; set; }
-        public decimal? TotalWeight { get; set; }
         public DateTime? ShippedDateUtc { get; set; }
-        public DateTime? DeliveryDateUtc { get; set; }
         public string AdminComment { get; set; }
         public DateTime CreatedOnUtc { get; set; }
     }
@@ -162,7 +160,6 @@ namespace Nop.Core.Domain.Shipping
         public int ShipmentId { get; set; }
         public int OrderItemId { get; set; }
         public int Quantity { get; set; }
-        public int WarehouseId { get; set; }
     }
 
     public class ShipmentSentEvent
