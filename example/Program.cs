@@ -24,7 +24,7 @@ var connection = await manager.TestConnectionAsync(account);
 Console.WriteLine($"Test connection: {connection.Message ?? connection.Error} {connection.Warning}");
 
 var (queued, errors) = await manager.EnqueueProductsAsync(account.Id, [1, 2, 3, 4]);
-Console.WriteLine($"Queued products: {queued}; errors: {string.Join(" | ", errors)}");
+Console.WriteLine($"Queued offer rows: {queued}; errors: {string.Join(" | ", errors)}");
 
 var (shippedOrder, shippedRecord) = await host.PlaceOrderAsync("M250001002", ManoManoDefaults.OrderStatusPreparation);
 var (cancelledOrder, cancelledRecord) = await host.PlaceOrderAsync("M250001001", ManoManoDefaults.OrderStatusPending);

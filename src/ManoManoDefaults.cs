@@ -582,7 +582,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// <summary>
         /// Gets the default carrier name sent to ManoMano
         /// </summary>
-        public static string DefaultCarrier => "Other carrier";
+        public static string DefaultCarrier => "Autre transporteur";
 
         /// <summary>
         /// Gets the placeholder ManoMano requires when a shipping has no trackingCode

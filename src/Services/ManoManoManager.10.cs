@@ -42,7 +42,7 @@ public partial class ManoManoManager
                     ? "ManoMano: the order was already accepted at the marketplace."
                     : "ManoMano: the order was accepted at the marketplace.");
 
-            await Manager._logService.LogAsync(Account, ManoManoLogType.Cancellation, ManoManoLogLevel.Success,
+            await Manager._logService.LogAsync(Account, ManoManoLogType.Acceptance, ManoManoLogLevel.Success,
                 string.Concat("ManoMano order ", record.OrderReference, " accepted."),
                 details, record.OrderId, 0, record.OrderReference);
         }

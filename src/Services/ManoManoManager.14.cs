@@ -79,7 +79,7 @@ public partial class ManoManoManager
             if (pages.HasValue && page >= pages.Value)
                 break;
 
-            if (orders.Count < ManoManoDefaults.OrdersPageSize)
+            if (response.Data.Content.Count < ManoManoDefaults.OrdersPageSize)
                 break;
         }
 

@@ -113,7 +113,7 @@ public partial class ManoManoManager
                                     LinkOfferRow(offer, item, updatedDesc);
                                     await _offerService.UpdateOfferAsync(offer);
                                     offersByReference[sellerSku] = offer;
-                                    matched++;
+                                    created++;
                                 }
                                 else
                                 {
@@ -149,22 +149,22 @@ public partial class ManoManoManager
                             LinkOfferRow(offer, item, updatedDesc);
                             await _offerService.InsertOfferAsync(offer);
                             offersByReference[sellerSku] = offer;
-                            matched++;
+                            created++;
                             continue;
                         }
 
                         //already-linked rows are refreshed from the info row
                         if (offer.SubmittedOnUtc.HasValue)
-                            created++;
-                        else
                             matched++;
+                        else
+                            created++;
                         LinkOfferRow(offer, item, updatedDesc);
                         await _offerService.UpdateOfferAsync(offer);
                     }
 
                     //a short page or the last reported page ends this pass
                     var totalPages = response.Data?.Pagination?.Pages;
-                    if (pageRows.Count < ManoManoDefaults.OfferInfoPageSize
+                    if (response.Data.Content.Count < ManoManoDefaults.OfferInfoPageSize
                         || (totalPages.HasValue && page >= totalPages.Value))
                         break;
                 }

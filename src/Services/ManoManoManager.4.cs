@@ -209,7 +209,7 @@ public partial class ManoManoManager
         foreach (var product in products)
         {
             var (queuedOffers, productErrors) = await EnqueueProductAsync(account, product, true);
-            queued += queuedOffers.Any() ? 1 : 0;
+            queued += queuedOffers.Count;
             errors.AddRange(productErrors);
         }
 

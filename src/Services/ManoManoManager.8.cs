@@ -71,7 +71,7 @@ public partial class ManoManoManager
             if (!packageItems.Any())
             {
                 await _genericAttributeService.SaveAttributeAsync(shipment, ManoManoDefaults.ShipmentSentAttribute,
-                    string.Empty);
+                    DateTime.UtcNow.ToString(ManoManoDefaults.DateFormat, CultureInfo.InvariantCulture));
 
                 await _logService.LogAsync(account, ManoManoLogType.Shipment, ManoManoLogLevel.Warning,
                     $"Shipment #{shipment.Id} of order #{order.CustomOrderNumber} contains no marketplace items. It has been ignored.",

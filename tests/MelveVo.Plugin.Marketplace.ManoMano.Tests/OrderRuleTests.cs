@@ -123,7 +123,7 @@ public class OrderRuleTests : OrderTest
     [InlineData("fixedbyweight= Chronopost |", "UPS", null, "Chronopost", null)]
     [InlineData("Pickup=DHL", " UPS ", "GLS", "UPS", null)]
     [InlineData("", null, " GLS ", "GLS", null)]
-    [InlineData(null, " ", "", "Other carrier", null)]
+    [InlineData(null, " ", "", "Autre transporteur", null)]
     public void ResolveCarrierMapsTheShippingMethodThenFallsBack(string mapping, string defaultCarrier, string buyerCarrier, string carrier, string url)
     {
         var account = new ManoManoAccount { CarrierMapping = mapping, DefaultCarrier = defaultCarrier };
@@ -260,6 +260,22 @@ public class OrderRuleTests : OrderTest
         Assert.StartsWith(note == null ? "" : "[ManoMano] " + note[..^1], notes);
         Assert.Equal(note == null ? 0 : 1, Table<OrderNote>().Count());
         Assert.Equal("PENDING", ApiOrder("M250001001").Status);
+    }
+
+    [Fact]
+    public async Task AFullPageWithAnOrderWithoutReferenceIsFollowedByTheNextPage()
+    {
+        lock (Api.Sync)
+            for (var i = 0; i < ManoManoDefaults.OrdersPageSize; i++)
+            {
+                var data = ApiOrder("M250001003").Data.DeepClone().AsObject();
+                (data["order_reference"], data["status"], data["status_updated_at"]) = (i == 0 ? " " : $"M25900{i:D4}", "REFUSED", ManoManoApi.ManoManoApiState.FormatDate(DateTime.UtcNow.AddDays(-2)));
+                Api.Orders.Add(new ManoManoApi.StubOrder(data));
+            }
+
+        await ImportAsync(await AccountAsync());
+
+        Assert.Equal(ManoManoOrderImportStatus.Imported, Record("M250001001").ImportStatus);
     }
 
     [Theory]
