@@ -90,7 +90,7 @@ public partial class ManoManoManager
             if (toAccept.Any())
             {
                 var acceptResult = await AcceptRecordsAsync(account, toAccept);
-                stopAccount = acceptResult.Item3;
+                stopAccount = acceptResult.quotaReached;
             }
         }
 

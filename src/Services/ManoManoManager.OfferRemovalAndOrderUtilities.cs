@@ -60,10 +60,10 @@ public partial class ManoManoManager
         var groups = await GroupByAccountAsync(offers);
         foreach (var group in groups)
         {
-            var account = group.Item1;
+            var account = group.Account;
             var pending = new List<(ManoManoOffer Offer, OfferUpdateItem Update)>();
 
-            foreach (var offer in group.Item2)
+            foreach (var offer in group.Offers)
             {
                 result.Processed++;
                 if (offer.SubmittedOnUtc == null)

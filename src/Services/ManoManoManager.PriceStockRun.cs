@@ -28,10 +28,10 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
             var currency = await _offerBuilder.GetCurrencyAsync(account);
             string currencyWarning = null;
             if (account.UploadPrices && currency is null)
-                currencyWarning = $"The selected currency {ManoManoManager.GetPlatform(account).CurrencyCode} is not published in this store.";
+                currencyWarning = $"The selected currency {GetPlatform(account).CurrencyCode} is not published in this store.";
 
             //without explicit offers, continue from the offer where the previous run stopped
-            var fromOfferId = offers == null ? _offerConsecutiveFailures.GetValueOrDefault(account.Id) : 0;
+            var fromOfferId = offers == null ? _priceStockResumeOfferIds.GetValueOrDefault(account.Id) : 0;
             var lastOfferId = fromOfferId;
 
             while (updates.Count < maxUpdates)
@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
                             if (!string.IsNullOrEmpty(priceError))
                             {
-                                warnings.Add(ManoManoManager.GetOfferText(offer) + ": " + priceError);
+                                warnings.Add(GetOfferText(offer) + ": " + priceError);
                             }
                             else
                             {
@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        await _logService.LogAsync(account, ManoManoLogType.PriceStock, ManoManoLogLevel.Error, "Offer " + ManoManoManager.GetOfferText(offer) + ": " + ex.Message, ex.ToString(), 0, offer.ProductId, offer.Reference);
+                        await _logService.LogAsync(account, ManoManoLogType.PriceStock, ManoManoLogLevel.Error, "Offer " + GetOfferText(offer) + ": " + ex.Message, ex.ToString(), 0, offer.ProductId, offer.Reference);
                     }
                 }
 
@@ -107,7 +107,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
             }
 
             if (offers == null)
-                _offerConsecutiveFailures[account.Id] = updates.Count >= maxUpdates ? lastOfferId : 0;
+                _priceStockResumeOfferIds[account.Id] = updates.Count >= maxUpdates ? lastOfferId : 0;
 
             //send the updates in batches
             var updatedPrices = 0;
@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
                         offer.LastError = CommonHelper.EnsureMaximumLength("MANO&MANO update rejected: " + skuError, 4000);
                         await _offerService.UpdateOfferAsync(offer);
 
-                        await _logService.LogAsync(account, ManoManoLogType.PriceStock, ManoManoLogLevel.Error, "Offer " + ManoManoManager.GetOfferText(offer) + " update rejected: " + skuError, outcome.Details, 0, offer.ProductId, offer.Reference);
+                        await _logService.LogAsync(account, ManoManoLogType.PriceStock, ManoManoLogLevel.Error, "Offer " + GetOfferText(offer) + " update rejected: " + skuError, outcome.Details, 0, offer.ProductId, offer.Reference);
 
                         continue;
                     }
@@ -176,9 +176,9 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
             if (!string.IsNullOrEmpty(currencyWarning))
             {
                 //log the missing-currency warning only once per account per day to avoid flooding the hourly log
-                if (!_offerRetryAfterUtc.TryGetValue(account.Id, out var lastWarningDate) || lastWarningDate < DateTime.UtcNow.AddDays(-1))
+                if (!_priceWarningDates.TryGetValue(account.Id, out var lastWarningDate) || lastWarningDate < DateTime.UtcNow.AddDays(-1))
                 {
-                    _offerRetryAfterUtc[account.Id] = DateTime.UtcNow;
+                    _priceWarningDates[account.Id] = DateTime.UtcNow;
                     await _logService.LogAsync(account, ManoManoLogType.PriceStock, ManoManoLogLevel.Warning, currencyWarning);
                 }
             }

@@ -101,9 +101,9 @@ public partial class ManoManoManager
     //is busy (briefly, bounded) instead of failing fast
     private static readonly SemaphoreSlim _shipmentLock = new(1, 1);
 
-    private static readonly ConcurrentDictionary<int, DateTime> _offerRetryAfterUtc = new();
+    private static readonly ConcurrentDictionary<int, DateTime> _priceWarningDates = new();
 
-    private static readonly ConcurrentDictionary<int, int> _offerConsecutiveFailures = new();
+    private static readonly ConcurrentDictionary<int, int> _priceStockResumeOfferIds = new();
 
     #endregion
 

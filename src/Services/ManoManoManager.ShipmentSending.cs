@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
             if (pendingAcceptRecords.Any())
             {
-                var (processed, skipped, stopped) = await AcceptRecordsAsync(account, pendingAcceptRecords);
+                var (_, _, stopped) = await AcceptRecordsAsync(account, pendingAcceptRecords);
                 if (stopped)
                 {
                     result.Processed += records.Count;
