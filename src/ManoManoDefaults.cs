@@ -331,7 +331,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// <summary>
         /// Gets the system keyword of the measure weight the offer weights are sent in
         /// </summary>
-        public static string PrimaryMeasureWeightSystemKeyword => "kg";
+        public static string OfferMeasureWeightSystemKeyword => "kg";
         
         #endregion
 
@@ -410,12 +410,12 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// <summary>
         /// Gets the reason of a skipped product marker that holds no reason of its own
         /// </summary>
-        public static string UnmergedStateMessage => "product was not selected by the automatic product selection";
+        public static string NotSelectedProductReason => "product was not selected by the automatic product selection";
 
         /// <summary>
         /// Gets the start of the error of an offer whose price cannot be computed
         /// </summary>
-        public static string PullPricePrefix => "Price: ";
+        public static string PriceErrorPrefix => "Price: ";
 
         /// <summary>
         /// Gets the start of the error of a failed catalog EAN search
@@ -435,7 +435,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano
         /// <summary>
         /// Gets the key of the inactive reasons in the stored offer reasons
         /// </summary>
-        public static string ReasonsProductsKey => "inactiveReasons";
+        public static string InactiveReasonsKey => "inactiveReasons";
 
         /// <summary>
         /// Gets the error of an offer that ManoMano rejected without a description

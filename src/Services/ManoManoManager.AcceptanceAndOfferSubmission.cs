@@ -26,7 +26,7 @@ public partial class ManoManoManager
         /// <summary>
         /// Marks the order as accepted (preparation), adds an order note and logs the result.
         /// </summary>
-        public async Task MarkAcceptedAsync(Domain.ManoManoOrder record, bool alreadyAccepted, string details)
+        public async Task MarkAcceptedAsync(ManoManoOrder record, bool alreadyAccepted, string details)
         {
             record.AcceptedOnUtc = DateTime.UtcNow;
             record.ManoManoStatus = ManoManoDefaults.OrderStatusPreparation;
@@ -50,11 +50,11 @@ public partial class ManoManoManager
         /// <summary>
         /// Records a failed acceptance attempt; after the last allowed attempt an order note is added.
         /// </summary>
-        public async Task MarkAcceptFailedAsync(Domain.ManoManoOrder record, string error, string details)
+        public async Task MarkAcceptFailedAsync(ManoManoOrder record, string error, string details)
         {
             record.AcceptAttempts++;
-            record.LastError = Nop.Core.CommonHelper.EnsureMaximumLength(
-                string.Concat("Accept: ", error), 4000, null);
+            record.LastError = CommonHelper.EnsureMaximumLength(
+                string.Concat("Accept: ", error), 4000);
 
             await Manager._manoManoOrderService.UpdateAsync(record);
             Failed++;
@@ -85,13 +85,13 @@ public partial class ManoManoManager
 
         offer.IsOnline = data.Offer?.IsOnline ?? false;
         offer.Status = data.Offer is null
-            ? Domain.ManoManoOfferStatus.Submitted
-            : offer.IsOnline ? Domain.ManoManoOfferStatus.Online : Domain.ManoManoOfferStatus.Offline;
+            ? ManoManoOfferStatus.Submitted
+            : offer.IsOnline ? ManoManoOfferStatus.Online : ManoManoOfferStatus.Offline;
 
         var reasons = new JObject();
 
         if (data.Offer?.InactiveReasons?.Any() ?? false)
-            reasons["inactiveReasons"] = JArray.FromObject(data.Offer.InactiveReasons);
+            reasons[ManoManoDefaults.InactiveReasonsKey] = JArray.FromObject(data.Offer.InactiveReasons);
 
         if (data.Warnings?.Any() ?? false)
             reasons["warnings"] = JArray.FromObject(data.Warnings);
@@ -102,8 +102,8 @@ public partial class ManoManoManager
         var inactiveReason = GetFirstInactiveReason(reasons);
 
         offer.LastError = !string.IsNullOrEmpty(warning)
-            ? Nop.Core.CommonHelper.EnsureMaximumLength(warning, 4000, null)
-            : offer.Status == Domain.ManoManoOfferStatus.Offline
+            ? CommonHelper.EnsureMaximumLength(warning, 4000)
+            : offer.Status == ManoManoOfferStatus.Offline
                 ? string.Concat("Offline REPOST.", string.IsNullOrEmpty(inactiveReason) ? string.Empty : string.Concat(" ", inactiveReason))
                 : null;
         offer.DataHash = item.Hash;
@@ -116,18 +116,18 @@ public partial class ManoManoManager
 
         await _offerService.UpdateOfferAsync(offer);
 
-        var record = item.IsNew ? "New" : "Alteration";
+        var change = item.IsNew ? "New" : "Alteration";
 
-        if (offer.Status == Domain.ManoManoOfferStatus.Offline)
+        if (offer.Status == ManoManoOfferStatus.Offline)
         {
             await _logService.LogAsync(account, ManoManoLogType.Offer, ManoManoLogLevel.Warning,
-                $"Offer {GetOfferText(offer)} processed. {record}, but went offline at the marketplace{(string.IsNullOrEmpty(inactiveReason) ? string.Empty : string.Concat(" ", inactiveReason))}",
+                $"Offer {GetOfferText(offer)} processed. {change}, but went offline at the marketplace{(string.IsNullOrEmpty(inactiveReason) ? string.Empty : string.Concat(" ", inactiveReason))}",
                 details, 0, offer.ProductId, offer.Reference);
         }
         else
         {
             await _logService.LogAsync(account, ManoManoLogType.Offer, ManoManoLogLevel.Success,
-                $"Offer {GetOfferText(offer)} processed. {record} {(offer.Status == Domain.ManoManoOfferStatus.Online ? "ONLINE" : string.Empty)}",
+                $"Offer {GetOfferText(offer)} processed. {change} {(offer.Status == ManoManoOfferStatus.Online ? "ONLINE" : string.Empty)}",
                 details, 0, offer.ProductId, offer.Reference);
         }
     }

@@ -12,7 +12,7 @@ public partial class ManoManoManager
 {
     /// <summary>
     /// Links the account's ManoMano offers to store products by seller SKU,
-    /// reading the offer list in both rankings.
+    /// reading the online offers first, then the offline ones.
     /// </summary>
     public virtual async Task<(int Matched, int Created, int LinkedSkipped, string Error)> ExecuteOfferSyncAsync(
         int accountId)
@@ -31,14 +31,14 @@ public partial class ManoManoManager
         var matched = 0;
         var created = 0;
         var linkedSkipped = 0;
-        var pageMaxUpdated = new List<string>();
+        var skippedLinks = new List<string>();
         string error = null;
         try
         {
-            //both list rankings: recently modified first, then relevance
+            //both lists: the online offers first, then the offline ones (offersType=full)
             for (var passIndex = 0; passIndex < 2; passIndex++)
             {
-                var updatedDesc = passIndex == 0;
+                var online = passIndex == 0;
 
                 //cap sub-pages per pass
                 for (var page = 1; page <= ManoManoDefaults.MaxOfferPagesPerLink; page++)
@@ -46,7 +46,7 @@ public partial class ManoManoManager
                     var response = await _manoManoHttpClient.GetOffersInfoAsync(
                         account,
                         null,
-                        updatedDesc,
+                        online,
                         page,
                         ManoManoDefaults.OfferInfoPageSize);
                     if (!response.IsSuccess)
@@ -56,7 +56,7 @@ public partial class ManoManoManager
                             response.IsQuotaReached
                                 ? ManoManoLogLevel.Warning
                                 : ManoManoLogLevel.Error,
-                            $"Offers info {(updatedDesc ? "recent-first" : "relevance-first")} failed: "
+                            $"Offers info {(online ? "recent-first" : "relevance-first")} failed: "
                             + response.Error, response.FormatDetails());
                         break;
                     }
@@ -88,9 +88,9 @@ public partial class ManoManoManager
                             if (product == null)
                             {
                                 linkedSkipped++;
-                                pageMaxUpdated.Add(
+                                skippedLinks.Add(
                                     $"SKU {sellerSku}: matches no supported mapped product "
-                                    + $"({(updatedDesc ? "recent-first" : "relevance-first")}), key {account.ProductKey}");
+                                    + $"({(online ? "recent-first" : "relevance-first")}), key {account.ProductKey}");
                                 continue;
                             }
 
@@ -110,7 +110,7 @@ public partial class ManoManoManager
                                 {
                                     offer.Reference = CommonHelper.EnsureMaximumLength(sellerSku,
                                         ManoManoDefaults.MaxReferenceLength);
-                                    LinkOfferRow(offer, item, updatedDesc);
+                                    LinkOfferRow(offer, item, online);
                                     await _offerService.UpdateOfferAsync(offer);
                                     offersByReference[sellerSku] = offer;
                                     created++;
@@ -118,7 +118,7 @@ public partial class ManoManoManager
                                 else
                                 {
                                     linkedSkipped++;
-                                    pageMaxUpdated.Add(
+                                    skippedLinks.Add(
                                         $"SKU {sellerSku}: matched product {product.Id}, already linked as {offer.Reference}");
                                 }
                                 continue;
@@ -146,7 +146,7 @@ public partial class ManoManoManager
                                 CreatedOnUtc = now,
                                 UpdatedOnUtc = now
                             };
-                            LinkOfferRow(offer, item, updatedDesc);
+                            LinkOfferRow(offer, item, online);
                             await _offerService.InsertOfferAsync(offer);
                             offersByReference[sellerSku] = offer;
                             created++;
@@ -158,7 +158,7 @@ public partial class ManoManoManager
                             matched++;
                         else
                             created++;
-                        LinkOfferRow(offer, item, updatedDesc);
+                        LinkOfferRow(offer, item, online);
                         await _offerService.UpdateOfferAsync(offer);
                     }
 
@@ -190,7 +190,7 @@ public partial class ManoManoManager
             $"Offers info processed: {matched} existing, {created} linked/created, "
             + $"{linkedSkipped} product link(s) skipped",
             //cap the stored details at 1000 lines
-            pageMaxUpdated.Any() ? string.Join(Environment.NewLine, pageMaxUpdated.Take(1000)) : null);
+            skippedLinks.Any() ? string.Join(Environment.NewLine, skippedLinks.Take(1000)) : null);
 
         return (matched, created, linkedSkipped, error);
     }

@@ -43,7 +43,7 @@ public partial class ManoManoManager
 
         if (IsSkippedProductMarker(offer))
         {
-            await SkipOfferAsync(account, offer, offer.LastError ?? ManoManoDefaults.UnmergedStateMessage);
+            await SkipOfferAsync(account, offer, offer.LastError ?? ManoManoDefaults.NotSelectedProductReason);
             return (null, null);
         }
 
@@ -63,7 +63,7 @@ public partial class ManoManoManager
         var sentPrice = account.UploadPrices || isNew || !offer.LastPrice.HasValue ? price : offer.LastPrice;
         if (!sentPrice.HasValue)
         {
-            await FailOfferAsync(account, offer, $"{ManoManoDefaults.PullPricePrefix}{priceValidState}", null, true);
+            await FailOfferAsync(account, offer, $"{ManoManoDefaults.PriceErrorPrefix}{priceValidState}", null, true);
             return (null, false);
         }
 

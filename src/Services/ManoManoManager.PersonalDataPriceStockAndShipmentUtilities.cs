@@ -30,8 +30,8 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
                 var order = await _orderService.GetOrderByIdAsync(record.OrderId);
                 if (order != null)
                 {
-                    await EraseShippingAddressPhoneAsync(order.BillingAddressId);
-                    await EraseShippingAddressPhoneAsync(order.ShippingAddressId);
+                    await EraseAddressPersonalDataAsync(order.BillingAddressId);
+                    await EraseAddressPersonalDataAsync(order.ShippingAddressId);
                 }
 
                 record.PiiDeletedOnUtc = DateTime.UtcNow;

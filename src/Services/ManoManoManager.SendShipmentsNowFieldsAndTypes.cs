@@ -113,15 +113,15 @@ public partial class ManoManoManager
     /// Builds a combination's bare identifier:
     /// "pid{productId}" or "pid{productId}cid{combinationId}".
     /// </summary>
-    internal static string ComposeUniqueId(ManoManoOffer other)
+    internal static string ComposeUniqueId(ManoManoOffer offer)
     {
-        return $"pid{other.ProductId}" + (other.CombinationId > 0 ? $"cid{other.CombinationId}" : string.Empty);
+        return $"pid{offer.ProductId}" + (offer.CombinationId > 0 ? $"cid{offer.CombinationId}" : string.Empty);
     }
 
     /// <summary>
-    /// Erases the personal data held on a shipping address copy, keeping the country.
+    /// Erases the personal data held on an order address copy (billing or shipping), keeping the country.
     /// </summary>
-    private async Task EraseShippingAddressPhoneAsync(int? addressId)
+    private async Task EraseAddressPersonalDataAsync(int? addressId)
     {
         var address = addressId > 0 ? await _addressService.GetAddressByIdAsync(addressId.Value) : null;
         if (address is null)

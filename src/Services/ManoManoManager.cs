@@ -322,7 +322,7 @@ public partial class ManoManoManager
 
     protected static string GetFirstInactiveReason(JObject reasons)
     {
-        if (reasons[ManoManoDefaults.ReasonsProductsKey] is not JArray productReasons)
+        if (reasons[ManoManoDefaults.InactiveReasonsKey] is not JArray productReasons)
             return null;
 
         return productReasons.OfType<JObject>()

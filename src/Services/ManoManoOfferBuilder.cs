@@ -268,7 +268,7 @@ public class ManoManoOfferBuilder
     /// <param name="account">ManoMano account</param>
     /// <param name="product">Product</param>
     /// <param name="combination">Product attribute combination</param>
-    /// <returns>Reference not longer than 32 characters</returns>
+    /// <returns>Reference not longer than <see cref="ManoManoDefaults.MaxReferenceLength"/> characters</returns>
     public virtual string GetReference(ManoManoAccount account, Product product, ProductAttributeCombination combination = null)
     {
         var prefix = account.ReferencePrefix?.Trim() ?? string.Empty;
@@ -438,13 +438,13 @@ public class ManoManoOfferBuilder
             return defaultWeight;
         }
 
-        var primaryWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync(ManoManoDefaults.PrimaryMeasureWeightSystemKeyword);
-        if (primaryWeight is null)
+        var offerMeasureWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync(ManoManoDefaults.OfferMeasureWeightSystemKeyword);
+        if (offerMeasureWeight is null)
         {
             return defaultWeight;
         }
 
-        var weight = Math.Round(await _measureService.ConvertFromPrimaryMeasureWeightAsync(product.Weight, primaryWeight), 3, MidpointRounding.AwayFromZero);
+        var weight = Math.Round(await _measureService.ConvertFromPrimaryMeasureWeightAsync(product.Weight, offerMeasureWeight), 3, MidpointRounding.AwayFromZero);
         return weight > decimal.Zero ? weight : defaultWeight;
     }
 
