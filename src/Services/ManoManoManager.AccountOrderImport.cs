@@ -53,7 +53,7 @@ public partial class ManoManoManager
                 stopAccount = response.StatusCode == 401 || response.StatusCode == 403;
                 result.Errors.Add(account.Name + ": " + response.Error);
                 await _logService.LogAsync(account, ManoManoLogType.OrderImport, ManoManoLogLevel.Error,
-                    "Order import failed: " + response.Error, response.FormatDetails(), 0, 0, null);
+                    "Order import failed: " + response.Error, response.FormatDetails());
                 break;
             }
 

@@ -178,8 +178,7 @@ public partial class ManoManoManager
             ManoManoLogType.Offer,
             errors.Any() ? ManoManoLogLevel.Warning : ManoManoLogLevel.Info,
             $"Automatic product selection queued {queued} products.{errorsText}",
-            errors.Any() ? string.Join(Environment.NewLine, errors) : null,
-            0, 0, null);
+            errors.Any() ? string.Join(Environment.NewLine, errors) : null);
     }
 
     /// <summary>

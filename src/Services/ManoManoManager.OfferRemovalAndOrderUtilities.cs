@@ -312,7 +312,7 @@ public partial class ManoManoManager
             address2 = string.Empty;
         }
 
-        var entity = new Nop.Core.Domain.Common.Address
+        var entity = new Address
         {
             FirstName = CommonHelper.EnsureMaximumLength(address?.FirstName?.Trim(), 400),
             LastName = CommonHelper.EnsureMaximumLength(address?.LastName?.Trim(), 400),

@@ -55,9 +55,8 @@ public partial class ManoManoManager
             var (mapped, combination) = await FindOrderItemProductAsync(account, line, await ConvertToPrimaryCurrencyAsync(unitInclTax));
             if (mapped is null)
             {
-                record = await SaveOrderRecordAsync(account, record, data, ManoManoOrderImportStatus.Skipped, 0, ManoManoShipmentStatus.WaitingForShipment,
+                return await SaveOrderRecordAsync(account, record, data, ManoManoOrderImportStatus.Skipped, 0, ManoManoShipmentStatus.WaitingForShipment,
                     $"Product SKU '{line.SellerSku}', MPN '{line.Title ?? line.ProductTitle}' was not found.");
-                return record;
             }
 
             lines.Add((line, mapped, combination!, vatRate, unitInclTax, unitExclTax, lineInclTax, lineExclTax));
@@ -65,8 +64,7 @@ public partial class ManoManoManager
 
         if (!lines.Any())
         {
-            record = await SaveOrderRecordAsync(account, record, data, ManoManoOrderImportStatus.Skipped, 0, ManoManoShipmentStatus.NotRequired, "The order did not contain a positive quantity line.");
-            return record;
+            return await SaveOrderRecordAsync(account, record, data, ManoManoOrderImportStatus.Skipped, 0, ManoManoShipmentStatus.NotRequired, "The order did not contain a positive quantity line.");
         }
 
         var addresses = data.Addresses ?? new OrderAddresses();
@@ -110,14 +108,14 @@ public partial class ManoManoManager
         var createdAt = ParseDate(data.CreatedAt) ?? DateTime.UtcNow;
         var paid = isMmf || status == ManoManoDefaults.OrderStatusShipped;
         var (orderStatus, shippingStatus, shipmentMode) = paid
-            ? (OrderStatus.Complete, Nop.Core.Domain.Shipping.ShippingStatus.Shipped, ManoManoShipmentStatus.NotRequired)
-            : (OrderStatus.Processing, Nop.Core.Domain.Shipping.ShippingStatus.NotYetShipped, ManoManoShipmentStatus.WaitingForShipment);
+            ? (OrderStatus.Complete, ShippingStatus.Shipped, ManoManoShipmentStatus.NotRequired)
+            : (OrderStatus.Processing, ShippingStatus.NotYetShipped, ManoManoShipmentStatus.WaitingForShipment);
         var shippingMethod = isMmf
             ? ManoManoDefaults.MmfShippingMethod
             : string.Concat(ManoManoDefaults.ShippingMethodPrefix, " ", platform.Code, addresses.Relay != null ? ManoManoDefaults.RelayPointSuffix : string.Empty);
-        var taxNumber = (new[] { data.Vat?.InvoiceFiscalNumber, data.Vat?.IntracoVatNumber, data.Vat?.LocalVatNumber, data.BillingFiscalNumber })
+        var taxNumber = new[] { data.Vat?.InvoiceFiscalNumber, data.Vat?.IntracoVatNumber, data.Vat?.LocalVatNumber, data.BillingFiscalNumber }
             .FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim() ?? string.Empty;
-        var orderEntity = new Nop.Core.Domain.Orders.Order
+        var orderEntity = new Order
         {
             StoreId = account.StoreId,
             OrderGuid = Guid.NewGuid(),
@@ -162,7 +160,7 @@ public partial class ManoManoManager
             PickupInStore = false,
             ShippingRateComputationMethodSystemName = ManoManoDefaults.ShippingRateComputationMethodSystemName,
             CustomValuesXml = null,
-            VatNumber = CommonHelper.EnsureMaximumLength(taxNumber, 400, null),
+            VatNumber = CommonHelper.EnsureMaximumLength(taxNumber, 400),
             CreatedOnUtc = createdAt,
             CustomOrderNumber = string.Empty
         };
@@ -238,11 +236,11 @@ public partial class ManoManoManager
             {
                 ManoManoOrderId = record.Id,
                 OrderItemId = orderItem.Id,
-                SellerSku = CommonHelper.EnsureMaximumLength(line.SellerSku?.Trim(), 100, null),
-                Title = CommonHelper.EnsureMaximumLength((line.Title ?? line.ProductTitle)?.Trim(), 400, null),
+                SellerSku = CommonHelper.EnsureMaximumLength(line.SellerSku?.Trim(), 100),
+                Title = CommonHelper.EnsureMaximumLength((line.Title ?? line.ProductTitle)?.Trim(), 400),
                 Quantity = line.Quantity,
                 QuantitySent = 0,
-                Carrier = CommonHelper.EnsureMaximumLength(line.Carrier?.Trim(), 100, null),
+                Carrier = CommonHelper.EnsureMaximumLength(line.Carrier?.Trim(), 100),
                 UnitPriceInclTax = unitInclTax,
                 UnitPriceExclTax = unitExclTax,
                 VatRate = vatRate
@@ -253,9 +251,9 @@ public partial class ManoManoManager
 
         try
         {
-            await _eventPublisher.PublishAsync(new Nop.Core.Domain.Orders.OrderPlacedEvent(orderEntity));
+            await _eventPublisher.PublishAsync(new OrderPlacedEvent(orderEntity));
             if (orderEntity.PaymentStatus == PaymentStatus.Paid)
-                await _eventPublisher.PublishAsync(new Nop.Core.Domain.Orders.OrderPaidEvent(orderEntity));
+                await _eventPublisher.PublishAsync(new OrderPaidEvent(orderEntity));
         }
         catch (Exception exception)
         {

@@ -58,7 +58,7 @@ public partial class ManoManoManager
                 return (null, null);
 
             default:
-                var productName = (line.Title ?? line.ProductTitle);
+                var productName = line.Title ?? line.ProductTitle;
                 var name = string.IsNullOrWhiteSpace(productName)
                     ? ("ManoMano SKU " + sellerSku).Trim()
                     : productName.Trim();

@@ -209,7 +209,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
             var settings = await LoadSettingsAsync();
 
             record.ShipmentAttempts++;
-            record.LastError = CommonHelper.EnsureMaximumLength(error, 4000, null);
+            record.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
 
             if (record.ShipmentAttempts >= Math.Max(1, settings.MaxAttempts))
             {
