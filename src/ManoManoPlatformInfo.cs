@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Marketplace.ManoMano
 {
     /// <summary>
-    /// Контейнерный запис с інформацією про платформу
+    /// Represents the information of a ManoMano platform (country site)
     /// </summary>
     public record ManoManoPlatformInfo(string Code, string CountryCode, string CountryName, string CurrencyCode, string Locale, string Culture, string Domain)
     {

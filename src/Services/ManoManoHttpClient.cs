@@ -35,7 +35,7 @@ public class ManoManoHttpClient
     protected readonly ZENDATRALogger _zendatraLogger;
     protected readonly HttpClient _httpClient;
     protected readonly ISettingService _settingService;
-    private bool? cachedShowDebugInfo;
+    private bool? _showDebugInfo;
 
     public ManoManoHttpClient(ZENDATRALogger zendatraLogger, HttpClient httpClient, ISettingService settingService)
     {
@@ -70,9 +70,9 @@ public class ManoManoHttpClient
     /// </summary>
     protected async Task<bool> IsDebugEnabledAsync()
     {
-        this.cachedShowDebugInfo ??= (await _settingService.LoadSettingAsync<ManoManoMarketplaceSettings>()).showDebugInfo;
+        _showDebugInfo ??= (await _settingService.LoadSettingAsync<ManoManoMarketplaceSettings>()).showDebugInfo;
 
-        return this.cachedShowDebugInfo.Value;
+        return _showDebugInfo.Value;
     }
 
     /// <summary>
@@ -508,7 +508,7 @@ public class ManoManoHttpClient
             }
         };
 
-        return SendAsync<OfferUpdateResponse>(account, new HttpMethod("PATCH"), ManoManoDefaults.OfferUpdatePath, body: request);
+        return SendAsync<OfferUpdateResponse>(account, HttpMethod.Patch, ManoManoDefaults.OfferUpdatePath, body: request);
     }
 
     #endregion

@@ -29,8 +29,8 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Services
 
         /// <summary>
         /// Reacts to an order update: closes the related ManoMano order unless it is already cancelled.
-        /// An order ManoMano has not accepted yet and that is still pending is refused (<c>POST /orders/refuse</c>),
-        /// any other one is refunded in full (<c>POST /orders/refund</c>). Shipped orders and accounts that do not
+        /// An order ManoMano has not accepted yet and that is still pending is refused (<c>POST /v1/orders/refusals</c>),
+        /// any other one is refunded in full (<c>POST /v1/refunds</c>). Shipped orders and accounts that do not
         /// synchronise cancellations only get an order note.
         /// </summary>
         /// <param name="order">Order</param>

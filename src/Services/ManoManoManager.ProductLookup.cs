@@ -18,9 +18,9 @@ public partial class ManoManoManager
 
         if (productKey == ProductKey.Sku)
         {
-            var p = await _productService.GetProductBySkuAsync(key);
-            if (p != null && !p.Deleted)
-                return (p, null);
+            var productBySku = await _productService.GetProductBySkuAsync(key);
+            if (productBySku != null && !productBySku.Deleted)
+                return (productBySku, null);
 
             var combo = await _productAttributeService.GetProductAttributeCombinationBySkuAsync(key);
             if (combo != null)
@@ -35,11 +35,11 @@ public partial class ManoManoManager
 
         if (productKey == ProductKey.Id)
         {
-            if (int.TryParse(key, NumberStyles.None, CultureInfo.InvariantCulture, out var pid))
+            if (int.TryParse(key, NumberStyles.None, CultureInfo.InvariantCulture, out var productId))
             {
-                var pById = await _productService.GetProductByIdAsync(pid);
-                if (pById != null && !pById.Deleted)
-                    return (pById, null);
+                var productById = await _productService.GetProductByIdAsync(productId);
+                if (productById != null && !productById.Deleted)
+                    return (productById, null);
             }
             return (null, null);
         }

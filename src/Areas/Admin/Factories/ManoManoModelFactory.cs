@@ -53,7 +53,7 @@ public class ManoManoModelFactory
     {
         var platform = ManoManoDefaults.GetPlatform(account?.Platform);
 
-        var model = new OfferModel
+        return new OfferModel
         {
             Id = offer.Id,
             AccountId = offer.AccountId,
@@ -88,8 +88,6 @@ public class ManoManoModelFactory
                 : null,
             UpdatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(offer.UpdatedOnUtc, DateTimeKind.Utc)
         };
-
-        return model;
     }
 
     public virtual async Task<(string Text, bool Success)> FormatRunResultAsync(ManoManoRunResult result, string resourceName)
