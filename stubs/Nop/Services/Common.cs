@@ -112,8 +112,8 @@ namespace Nop.Services.Configuration
 
         private static IEnumerable<(System.Reflection.PropertyInfo Property, TypeConverter Converter)> GetProperties(Type type) =>
             type.GetProperties().Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0)
-                .Select(p => (p, TypeDescriptor.GetConverter(p.PropertyType)))
-                .Where(p => p.Item2.CanConvertFrom(typeof(string)) && p.Item2.CanConvertTo(typeof(string)));
+                .Select(p => (Property: p, Converter: TypeDescriptor.GetConverter(p.PropertyType)))
+                .Where(p => p.Converter.CanConvertFrom(typeof(string)) && p.Converter.CanConvertTo(typeof(string)));
         public async Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new() => (T)await LoadSettingAsync(typeof(T), storeId);
         public Task<ISettings> LoadSettingAsync(Type type, int storeId = 0)
         {

@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Marketplace.ManoMano.Areas.Admin.Validators
 
             //platform
             RuleFor(model => model.Platform)
-                .Must(platform => ManoManoDefaults.GetPlatform(platform) != default)
+                .Must(platform => ManoManoDefaults.GetPlatform(platform) is not null)
                 .WithMessageAwait(localizationService.GetResourceAsync(MelveVoPluginMarketplaceManomanoLocalizationDefaults.Platform));
 
             //merchant contract id
